@@ -1,0 +1,56 @@
+using Roip.Clients;
+
+namespace Roip.Dispatch;
+
+// A server administered by the service. It is the same coordinate the server uses
+// to authenticate mobile radios, so the desktop and Android client select the
+// correct channel before opening the voice transport.
+public sealed record ServerDefinition(
+    string Id,
+    string Name,
+    string Host,
+    int Port,
+    string Login,
+    string Password,
+    uint? ChannelId = null)
+{
+    // The stable server slug is the only durable workspace identity. Endpoint and
+    // login helpers exist solely to restore a workspace written by builds that
+    // derived identity from host/port/selected credential.
+    public string Key => string.IsNullOrWhiteSpace(Id) ? EndpointKey : Id;
+    public string EndpointKey =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes($"{Host.ToLowerInvariant()}\u001f{Port}\u001f{ChannelId}")))[..24];
+
+    // An earlier build incorrectly treated the selected login as identity. It is retained only as a
+    // migration key so workspaces saved by that intermediate build continue to open.
+    public string LegacyKey =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes($"{Host.ToLowerInvariant()}\u001f{Port}\u001f{Login.Trim()}\u001f{ChannelId}")))[..24];
+
+    /// <summary>
+    /// A saved workspace key restores this server if it matches the slug or either older derived
+    /// key.
+    /// </summary>
+    public bool MatchesWorkspaceKey(string key) =>
+        key == Key || key == EndpointKey || key == LegacyKey;
+
+    public ChannelAccess Access => new(Id, Name, Host, Port, Login, Password, ChannelId);
+    public override string ToString() => Name;
+}
+public sealed record Provisioning(IReadOnlyList<ServerDefinition> Servers, string? LogoUrl, bool Linked = false)
+{
+    public long Revision { get; init; }
+    /// <summary>
+    /// Linked provisioning is polled every 180 s; otherwise every 10 s.
+    /// </summary>
+    public TimeSpan PollInterval => TimeSpan.FromSeconds(Linked ? 180 : 10);
+    public static Provisioning Parse(string json, string uid)
+    {
+        var v = ClientProvisioning.Parse(json, uid);
+        var servers = v.Channels.Select(c =>
+            new ServerDefinition(c.Id, c.Name, c.Host, c.Port, c.Login, c.Password, c.ChannelId)).ToArray();
+        // Revision is left at its default here; only an init setter can change it.
+        return new(servers, v.LogoUrl, v.Linked);
+    }
+}

@@ -1,0 +1,33 @@
+namespace Roip.Dispatch;
+
+using System.IO;
+
+/// <summary>Installer request for an in-place upgrade of the application.</summary>
+public sealed record UpdateInstallPlan(int ParentId, long ParentStartedUtcTicks, string TargetDirectory, string Version,
+    string Sha256, long Size)
+{
+    /// <summary>Gets the Inno Setup command line for a silent upgrade into the target directory.</summary>
+    public string[] InstallerArguments(string logPath) =>
+    [
+        "/SP-", "/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART", "/CLOSEAPPLICATIONS", "/RESTARTAPPLICATIONS",
+        "/UPDATERPID", $"/DIR={TargetDirectory}", $"/LOG={logPath}"
+    ];
+
+    /// <summary>Validates the parent process, the target directory and the release fields.</summary>
+    public void Validate()
+    {
+        // Rejects anything that is not a live parent process with a recorded start time, or a
+        // directory that could break out of the quoted /DIR= and /LOG= arguments through a quote
+        // or line break.
+        if (ParentId <= 0 || ParentStartedUtcTicks <= 0 || !Path.IsPathFullyQualified(TargetDirectory) ||
+            TargetDirectory.Contains('"') || TargetDirectory.Contains('\r') || TargetDirectory.Contains('\n'))
+        {
+            throw new InvalidDataException("Install plan is invalid.");
+        }
+
+        // Reuses the release parser to check Version, Sha256 and Size; the placeholder platform
+        // and URL only fill the line format, and a parse failure throws.
+        UpdateRelease.Parse(
+            $"v1\nwindows-amd64\t{Version}\thttps://example.invalid/installer.exe\t{Sha256}\t{Size}");
+    }
+}

@@ -60,7 +60,7 @@ internal static class StorageHelper
             throw new System.IO.InvalidDataException(StringTable.GetText138());
         }
 
-        await using var stream = await response.Content.ReadAsStreamAsync(timeoutSource.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(timeoutSource.Token);
         using var buffered = new MemoryStream();
         var buffer = new byte[8192];
         int read;

@@ -8,4 +8,5 @@ public static class ClientIdentity
     /// </summary>
     public const uint ProtocolVersion = 0x00010204;
     public const string Release = "ROIP-CLIENT/1";
+    public static readonly string OsName = Environment.OSVersion.Platform.ToString();
 }

@@ -8,7 +8,7 @@ public static class ProvisioningContract
     public const int Version = 2;
 
     public static Uri BuildUri(string deviceId, string model) => new(
-        "https://roip.example/api/provisioning" +
+        (Environment.GetEnvironmentVariable("ROIP_PROVISIONING_URL") ?? "https://roip.example") + "/api/provisioning" +
         "?id=" + Uri.EscapeDataString(deviceId) +
         "&model=" + Uri.EscapeDataString(model));
 }

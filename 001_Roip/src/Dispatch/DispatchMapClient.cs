@@ -4,8 +4,8 @@ using System.Text;
 namespace Roip.Dispatch;
 
 public sealed class DispatchMapClient {
-    private static readonly Uri ConfigUri = new("http://203.0.113.10:8080/v1/dispatch/config");
-    private static readonly Uri BaseUri = new("http://203.0.113.10:8080");
+    private static readonly Uri ConfigUri = new(new Uri(Environment.GetEnvironmentVariable("ROIP_DISPATCH_URL") ?? "http://203.0.113.10:8080"), "v1/dispatch/config");
+    private static readonly Uri BaseUri = new(Environment.GetEnvironmentVariable("ROIP_DISPATCH_URL") ?? "http://203.0.113.10:8080");
     private const long MaxEncryptedBytes = 4 * 1024 * 1024;
     private readonly HttpClient http;
 
@@ -59,7 +59,7 @@ public sealed class DispatchMapClient {
             throw new InvalidDataException("Dispatch configuration response is too large.");
         }
         using var memory = new MemoryStream();
-        await using var body = await response.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
+        using var body = await response.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
         var buffer = new byte[8192];
         int count;
         while ((count = await body.ReadAsync(buffer, attemptCts.Token).ConfigureAwait(false)) > 0) {

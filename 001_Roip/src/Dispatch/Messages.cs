@@ -1,6 +1,7 @@
 namespace Roip.Dispatch;
 
 using ProtoBuf;
+using Roip.Clients;
 
 /// <summary>
 /// Field numbers are the wire contract with the voice server; renumbering a member breaks
@@ -13,10 +14,10 @@ public sealed class VersionMessage
     public uint Version { get; set; } = 0x10204u;
 
     [ProtoMember(2)]
-    public string Release { get; set; } = ProtocolConstants.ReleaseString;
+    public string Release { get; set; } = ClientIdentity.Release;
 
     [ProtoMember(3)]
-    public string Os { get; set; } = ProtocolConstants.OsName;
+    public string Os { get; set; } = ClientIdentity.OsName;
 }
 
 [ProtoContract]

@@ -3,7 +3,7 @@ using Roip.Clients;
 
 namespace Roip.Dispatch;
 
-public sealed record Provisioning(IReadOnlyList<ServerDefinition> Servers, string LogoUrl, bool Linked = false)
+public sealed record Provisioning(IReadOnlyList<ServerDefinition> Servers, string? LogoUrl, bool Linked = false)
 {
     public long Revision { get; init; }
 
@@ -11,7 +11,7 @@ public sealed record Provisioning(IReadOnlyList<ServerDefinition> Servers, strin
     {
         var provisioning = ClientProvisioning.Parse(json, uid);
         // Each provisioned channel becomes one server definition, keeping its own host, port and
-        // credentials.
+        // credentials. Revision is left at its default here; only an init setter can change it.
         return new(provisioning.Channels.Select(c => new ServerDefinition(c.Id, c.Name, c.Host, c.Port, c.Login, c.Password, c.ChannelId)).ToArray(), provisioning.LogoUrl, provisioning.Linked);
     }
 

@@ -1,6 +1,8 @@
 namespace Roip.Dispatch;
 
 /// <summary>Short 200 ms 900 Hz indicator generated once at 48 kHz.</summary>
+// Short sidetone played locally so the operator hears their own key-down.
+// Mixing it in adds no I/O work or allocation in the audio callback.
 public sealed class PttBeep
 {
     public const int SampleRate = 48_000;
@@ -28,6 +30,7 @@ public sealed class PttBeep
     public void Trigger(bool enabled)
     {
         // Disabling moves the position to the end, which also cuts off a beep already playing.
+        // Consecutive key-downs restart the tone instead of stacking it.
         lock (guard) position = enabled ? 0 : buffer.Length;
     }
 

@@ -1,6 +1,6 @@
 namespace Roip.Dispatch;
 
-public sealed record PttPress(string? ChannelKey);
+public sealed record PttPress(string? ChannelKey = null);
 
 /// <summary>Makes one hotkey press an indivisible gesture; release never changes channels.</summary>
 public sealed class PttScopeGesture
@@ -15,6 +15,7 @@ public sealed class PttScopeGesture
     {
         // Release is cleared only while no card is targeted, so a card press after a plain update
         // yields a press.
+        // A press that started on a card is ignored until the card is released once.
         if (card is null) release = false;
         if (suspended) return null;
         if (card is not null)

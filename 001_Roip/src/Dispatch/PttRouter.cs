@@ -2,6 +2,10 @@ namespace Roip.Dispatch;
 
 public sealed class PttRouter
 {
+    /// <summary>
+    /// All reads and writes of the active set happen under this lock, so Begin, Send and End never
+    /// interleave.
+    /// </summary>
     private readonly object guard = new();
     private (ITransmitChannel Channel, long Generation)[] active = [];
 
@@ -31,6 +35,8 @@ public sealed class PttRouter
             // Any previous transmission is closed before the new set is captured, so no channel is
             // left open.
             End();
+            // Each channel's generation is captured at start, and frames stop once that channel's
+            // generation moves on.
             active = selected
                 .Select(c => (c, c.Generation))
                 .Where(a => a.Item1.Ready && a.Item1.CanTransmit && (!respectBusy || !a.Item1.Busy) &&

@@ -25,9 +25,7 @@ public sealed record UpdateInstallPlan(int ParentId, long ParentStartedUtcTicks,
             throw new InvalidDataException("Install plan is invalid.");
         }
 
-        // Reuses the release parser to check Version, Sha256 and Size; the placeholder platform
-        // and URL only fill the line format, and a parse failure throws.
-        UpdateRelease.Parse(
-            $"v1\nwindows-amd64\t{Version}\thttps://example.invalid/installer.exe\t{Sha256}\t{Size}");
+        // Checks Version, Sha256 and Size with the release rules; a failure throws.
+        UpdateRelease.ValidateMetadata(Version, Sha256, Size);
     }
 }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Roip.Dispatch;
 
 public sealed class OpenChannel
@@ -38,13 +36,16 @@ public sealed class Workspace
 {
     public List<OpenChannel> Channels { get; set; } = [];
     public List<OpenWebCard> WebCards { get; set; } = [];
-    public int PttKey { get; set; } = 145;
-    public int PttModifiers { get; set; }
+    /// <summary>
+    /// 0x91 is the Scroll Lock virtual-key code used as the default push-to-talk key.
+    /// </summary>
+    public int PttKey { get; set; } = 0x91;   // VK_SCROLL
+    public int PttModifiers { get; set; }     // bits 1 Ctrl, 2 Alt, 4 Shift (PttGesture.Hotkey)
     public bool PttBeep { get; set; } = true;
     public bool RespectBusy { get; set; } = true;
-    public string InputDevice { get; set; } = "";
-    public string OutputDevice { get; set; } = "";
-    public string HistoryDirectory { get; set; } = "";
+    public string? InputDevice { get; set; } = "";
+    public string? OutputDevice { get; set; } = "";
+    public string? HistoryDirectory { get; set; } = "";
     public int HistoryDays { get; set; } = 30;
     public int HistoryGigabytes { get; set; } = 5;
     public int Width { get; set; } = 1180;
@@ -52,33 +53,4 @@ public sealed class Workspace
     public bool Maximized { get; set; }
     public bool ChannelSidebarCollapsed { get; set; }
     public string MapFilter { get; set; } = FilterFunctionsExtensions.DefaultFilter;
-}
-
-public sealed class WorkspaceStore(string directory)
-{
-    private readonly object guard = new();
-
-    public string FilePath => Path.Combine(directory, "workspace.json");
-
-    public void Save(Workspace workspace)
-    {
-        // Saves are serialized so two callers never share the temporary file.
-        lock (guard)
-        {
-            Directory.CreateDirectory(directory);
-            // Serialization goes to a side file first so a failed write never truncates the live
-            // workspace.
-            var temporary = FilePath + ".temporary";
-            using (var file = File.Open(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                JsonSerializer.Serialize(file, workspace, new JsonSerializerOptions { WriteIndented = true });
-                file.Flush(true);
-            }
-            if (File.Exists(FilePath))
-                File.Copy(FilePath, FilePath + ".bak", true);
-            // The new file replaces the old one only after it is fully flushed, and the previous
-            // copy survives as the .bak file.
-            File.Move(temporary, FilePath, true);
-        }
-    }
 }

@@ -2,41 +2,32 @@ using System.Text.Json;
 
 namespace Roip.Dispatch;
 
-public sealed class OpenChannel
-{
-    public string Key { get; set; } = "";
-    public string Name { get; set; } = "";
-    public bool Transmit { get; set; }
-    public bool Record { get; set; }
-    public bool Muted { get; set; }
-}
-public sealed class Workspace
-{
-    public List<OpenChannel> Channels { get; set; } = [];
-    /// <summary>
-    /// 0x91 is the Scroll Lock virtual-key code used as the default push-to-talk key.
-    /// </summary>
-    public int PttKey { get; set; } = 0x91;   // VK_SCROLL
-    public int PttModifiers { get; set; }     // Win32 MOD_* bitfield (Alt/Ctrl/Shift/Win)
-    public bool PttBeep { get; set; } = true;
-    public bool RespectBusy { get; set; } = true;
-    public string? InputDevice { get; set; } = "";
-    public string? OutputDevice { get; set; } = "";
-    public string? HistoryDirectory { get; set; } = "";
-    public int HistoryDays { get; set; } = 30;
-    public int HistoryGigabytes { get; set; } = 5;
-    public int Width { get; set; } = 1180;
-    public int Height { get; set; } = 760;
-    public bool Maximized { get; set; }
-}
 public sealed class WorkspaceStore
 {
     private string directory;
     private readonly object gate = new();
     public WorkspaceStore(string directory) => this.directory = directory;
     public string FilePath => Path.Combine(directory, "workspace.json");
+    /// <summary>Reads workspace.json, then the .bak copy that Save keeps, then the defaults.</summary>
+    public Workspace Load()
+    {
+        lock (gate)
+        {
+            foreach (var path in new[] { FilePath, FilePath + ".bak" })
+            {
+                try
+                {
+                    if (File.Exists(path) && JsonSerializer.Deserialize<Workspace>(File.ReadAllText(path)) is { } workspace) return workspace;
+                }
+                catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
+            }
+            return new Workspace();
+        }
+    }
+
     public void Save(Workspace workspace)
     {
+        // Saves are serialized so two callers never share the temporary file.
         lock (gate)
         {
             Directory.CreateDirectory(directory);

@@ -15,5 +15,8 @@ public static class Localised
         public string SynchronizationTimeout => nameof(SynchronizationTimeout);
         public string ServerHealthTimeout => nameof(ServerHealthTimeout);
         public string OutboundCapacity => nameof(OutboundCapacity);
+        public string Connecting => nameof(Connecting);
+        public string Connected => nameof(Connected);
+        public string MalformedVoice => nameof(MalformedVoice);
     }
 }

@@ -1,0 +1,116 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Concentus;
+using Concentus.Enums;
+using Roip.Dispatch;
+using Xunit;
+
+/// <summary>Debian's mumble-server, started by stubs/voice-server.sh on a free port.</summary>
+public sealed class VoiceServer : IDisposable
+{
+    public const string Password = "letmein";
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "roip-voice-" + Guid.NewGuid().ToString("N"));
+    public int Port { get; }
+
+    public VoiceServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "voice-server.sh"))) root = Path.GetDirectoryName(root)!;
+        var start = new ProcessStartInfo("bash", $"stubs/voice-server.sh {folder} {Port}") { WorkingDirectory = root, UseShellExecute = false };
+        start.EnvironmentVariables["VOICE_SERVER_PASSWORD"] = Password;
+        using var script = Process.Start(start)!;
+        script.WaitForExit();
+        Assert.Equal(0, script.ExitCode);
+    }
+
+    public ServerDefinition Server(string login, string password = Password) => new(login, login, "127.0.0.1", Port, login, password, 0);
+
+    public void Dispose()
+    {
+        Process.Start("kill", File.ReadAllText(Path.Combine(folder, "murmurd.pid")).Trim())!.WaitForExit();
+        Directory.Delete(folder, true);
+    }
+}
+
+public class ChannelSessionTests(VoiceServer voice) : IClassFixture<VoiceServer>
+{
+    private static readonly SessionOptions Fast = new()
+    {
+        ConnectTimeout = TimeSpan.FromSeconds(5), SyncTimeout = TimeSpan.FromSeconds(5), PingInterval = TimeSpan.FromSeconds(1),
+        PasswordRetryUnit = TimeSpan.FromMilliseconds(50), RetryMinimum = TimeSpan.FromMilliseconds(100), RetryMaximum = TimeSpan.FromSeconds(1),
+    };
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    [Fact]
+    public async Task ConnectsBecomesReadyAndStopsOnDispose()
+    {
+        var session = new ChannelSession(voice.Server("carol"), Fast);
+        session.Start();
+        await Until(() => session.Ready);
+        Assert.True(session.CanTransmit);
+        await session.DisposeAsync();
+        Assert.False(session.Ready);
+        Assert.Equal(Localised.L.Disconnected, session.Status);
+    }
+
+    [Fact]
+    public async Task OpusFromOneSessionArrivesAsAudioOnTheOtherAndMalformedVoiceIsDropped()
+    {
+        await using var bob = new ChannelSession(voice.Server("bob"), Fast);
+        await using var alice = new ChannelSession(voice.Server("alice"), Fast);
+        var heard = new ConcurrentQueue<ReceivedAudio>();
+        var errors = new ConcurrentQueue<string>();
+        bob.Audio += heard.Enqueue;
+        bob.Error += errors.Enqueue;
+        bob.Start();
+        await Until(() => bob.Ready);
+        alice.Start();
+        await Until(() => alice.Ready);
+
+        // An invalid Opus packet (code 3 with no frames) raises Error and the session stays up.
+        Assert.True(alice.TrySend([0x03, 0x00], alice.Generation));
+        await Until(() => !errors.IsEmpty);
+        Assert.True(bob.Ready);
+
+        var encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        var pcm = Enumerable.Range(0, 960).Select(i => (short)(8000 * Math.Sin(i * 0.1))).ToArray();
+        var opus = new byte[1000];
+        var frame = opus.AsSpan(0, encoder.Encode(pcm, 960, opus, opus.Length)).ToArray();
+        Assert.True(alice.TrySend(frame, alice.Generation));
+        await Until(() => heard.Count == 1);
+        Assert.True(alice.TrySend(frame, alice.Generation, end: true));
+        await Until(() => heard.Count == 2);
+        Assert.All(heard, audio => Assert.Equal(("alice", 1920, bob.Key), (audio.Speaker, audio.Pcm.Length, audio.Key)));
+        Assert.Equal([false, true], heard.Select(audio => audio.End));
+        Assert.True(bob.Busy);
+    }
+
+    [Fact]
+    public async Task WrongServerPasswordAsksForCredentialsAndConnectsWithThem()
+    {
+        var asked = new ConcurrentQueue<ServerDefinition>();
+        await using var session = new ChannelSession(voice.Server("dave", "wrong"), Fast, (server, _) =>
+        {
+            asked.Enqueue(server);
+            return Task.FromResult(voice.Server("dave"));
+        });
+        session.Start();
+        await Until(() => session.Ready);
+        Assert.Equal("wrong", Assert.Single(asked).Password);
+    }
+}

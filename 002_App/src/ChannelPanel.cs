@@ -31,6 +31,8 @@ internal sealed class ChannelPanel : Panel
     };
     private readonly Button transmitButton = new() { Text = StringTable.GetText26(), Width = 84, Height = 28, AccessibleName = StringTable.GetText27() };
     private readonly ToolTip toolTip = new();
+    /// <summary>The title is the handle the card is dragged by.</summary>
+    public Control DragHandle => title;
     public ChannelPanel(OpenChannel channel)
     {
         Width = 280;

@@ -167,14 +167,14 @@ internal sealed partial class MainForm : global::System.Windows.Forms.Form
         catch { }
 
         this.BuildLayout();
-        this.voice.AddErrorReported(this.OnVoiceError);
-        this.voice.AddFrameCaptured(this.OnFrameCaptured);
+        this.voice.ErrorReported += this.OnVoiceError;
+        this.voice.AudioFrameCaptured += this.OnFrameCaptured;
         this.archive.Error += this.OnArchiveError;
         // Hotkeys start suspended. OnShown enables them only after channels and audio devices are
         // set up, so an early keypress cannot reach a half-built form.
         this.hotkeys.SetHotkey(this.workspace.PttKey, this.workspace.PttModifiers);
-        this.hotkeys.AddPressHandler(this.StartTransmit);
-        this.hotkeys.AddReleaseHandler(this.StopTransmit);
+        this.hotkeys.PttPressed += this.StartTransmit;
+        this.hotkeys.PttReleased += this.StopTransmit;
         this.hotkeys.SetSuspended(true);
         this.Shown += this.OnShown;
         this.uiTimer.Tick += this.OnTimerTick;

@@ -72,7 +72,7 @@ partial class MainForm
             this.SaveWorkspace();
         };
         panel.ListenCheck.CheckedChanged += delegate { channel.Muted = !panel.ListenCheck.Checked; this.voice.SetSourceMuted(channel.Key, channel.Muted); this.SaveWorkspace(); };
-        panel.AddLeaveRequested(async () =>
+        panel.LeaveRequested += async () =>
         {
             // Transmission is cancelled before leaving, so the router does not keep a session that
             // is about to be disposed.
@@ -80,9 +80,9 @@ partial class MainForm
             this.workspace.Channels.Remove(channel);
             this.SaveWorkspace();
             await this.CloseChannelAsync(channel.Key);
-        });
-        panel.AddSettingsRequested(() => this.ShowRecordings(channel.Key, channel.Name));
-        panel.AddTransmitHeld(held => this.hotkeys.SetActiveChannel(channel.Key, held));
+        };
+        panel.SettingsRequested += () => this.ShowRecordings(channel.Key, channel.Name);
+        panel.HeldChanged += held => this.hotkeys.SetActiveChannel(channel.Key, held);
         if (state.Session is not null)
         {
             ChannelSession session = state.Session;
@@ -151,7 +151,7 @@ partial class MainForm
         catch (Exception exception)
         {
             // Transmission is ended on failure so no session stays keyed.
-            this.voice.EndTransmit(this.pttRouter.End);
+            this.voice.StopTransmit(this.pttRouter.End);
             this.voiceStatus = StringTable.GetText53() + exception.Message;
             StorageHelper.AppendLog(exception.Message);
         }
@@ -174,7 +174,7 @@ partial class MainForm
 	/// </summary>
 	private void StopTransmit()
     {
-        this.voice.EndTransmit(this.pttRouter.End);
+        this.voice.StopTransmit(this.pttRouter.End);
         if (this.voiceStatus.StartsWith(StringTable.GetText56(), StringComparison.Ordinal)) this.voiceStatus = StringTable.GetText57();
         foreach (ChannelState listener in this.channels.Values)
             if (listener.Channel.Record)
@@ -309,7 +309,7 @@ partial class MainForm
         ServerAccessCheck check = new() { server = server, owner = this, provisioning = await this.GetProvisioningAsync(token).ConfigureAwait(false) };
         token.ThrowIfCancellationRequested();
         // If a newer provisioning was already applied, it is used instead of this older download.
-        if (check.provisioning.Revision < Interlocked.Read(in this.appliedRevision) && this.latestProvisioning is not null) check.provisioning = this.latestProvisioning;
+        if (check.provisioning.Revision < Interlocked.Read(ref this.appliedRevision) && this.latestProvisioning is not null) check.provisioning = this.latestProvisioning;
         if (!this.channels.TryGetValue(state.Channel.Key, out ChannelState? current) || !ReferenceEquals(current, state)) return null;
         ServerDefinition? updated = check.provisioning.Servers.FirstOrDefault(check.SameAccessAs);
         bool withdrawn = !this.linked && check.provisioning.Linked && check.server.Access.IsPublicTest;

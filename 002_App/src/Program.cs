@@ -34,7 +34,7 @@ internal static class Program
         }
         try
         {
-            System.Windows.Forms.Application.Run(new MainForm());
+            System.Windows.Forms.Application.Run(new Security.MainForm());
         }
         catch (System.Exception ex)
         {

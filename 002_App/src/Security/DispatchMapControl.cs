@@ -10,7 +10,7 @@ namespace App.Security {
 
         private readonly string serverUrl;
         private readonly System.Net.Http.HttpClient httpClient = Roip.Dispatch.DispatchMapClient.CreateHttp();
-        private readonly ProtectedTokenStore tokenStore = new ProtectedTokenStore(global::App.Security.AppPaths.fp);
+        private readonly ProtectedTokenStore tokenStore = new ProtectedTokenStore(global::App.StorageHelper.HistoryFolder);
         private readonly TileMapControl mapControl = new TileMapControl() {
             Dock = System.Windows.Forms.DockStyle.Fill
         };
@@ -62,7 +62,7 @@ namespace App.Security {
         /// the loop retry instead of losing a handler. This overload feeds the header button
         /// action.
         /// </summary>
-        public void AddGripResized(System.Action handler) {
+        public void AddCloseRequested(System.Action handler) {
             System.Action init;
             System.Action comp;
             do {
@@ -72,7 +72,7 @@ namespace App.Security {
             } while ((object)init != comp);
         }
 
-        public void RemoveGripResized(System.Action handler) {
+        public void RemoveCloseRequested(System.Action handler) {
             System.Action init;
             System.Action comp;
             do {

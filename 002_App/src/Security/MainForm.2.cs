@@ -8,14 +8,14 @@ internal sealed partial class MainForm
     private void Archive_Error(string message)
     {
         footerStatus = message;
-        AppPaths.Log(message);
+        StorageHelper.AppendLog(message);
     }
 
     private void Audio_Error(string message)
     {
         footerStatus = message;
         Interlocked.Exchange(ref audioRestartPending, 1);
-        AppPaths.Log(message);
+        StorageHelper.AppendLog(message);
     }
 
     /// <summary>
@@ -39,14 +39,14 @@ internal sealed partial class MainForm
     /// </summary>
     private void PttKey_KeyDown(string? reason)
     {
-        audio.PlayPttBeep(workspace.PttBeep);
+        audio.TriggerBeep(workspace.PttBeep);
         try
         {
             ChannelSession[] sessions = cards.Values.Where(card => card.Session is not null)
                 .Select(card => card.Session!).ToArray();
             string[] channelKeys = cards.Values.Where(card => card.Channel.Transmit)
                 .Select(card => card.Channel.Key).ToArray();
-            audio.StartTransmit(() =>
+            audio.BeginTransmit(() =>
             {
                 router.BeginRequest(sessions, channelKeys, reason, workspace.RespectBusy);
                 return router.ActiveKeys.Count > 0;
@@ -61,7 +61,7 @@ internal sealed partial class MainForm
             // Any failure stops capture and ends the router request, so no channel is left keyed.
             audio.StopTransmit(router.End);
             footerStatus = StringTable.LoadString52() + exception.Message;
-            AppPaths.Log(exception.Message);
+            StorageHelper.AppendLog(exception.Message);
         }
     }
 

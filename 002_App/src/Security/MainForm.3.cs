@@ -12,13 +12,13 @@ internal sealed partial class MainForm
     private sealed class ChannelState
     {
         public OpenChannel Channel { get; set; }
-        public ChannelTile Tile { get; set; }
+        public ChannelPanel Tile { get; set; }
         public ServerDefinition? Server { get; set; }
         public ChannelSession? Session { get; set; }
         public string Speaker { get; set; }
         public string LastError { get; set; }
 
-        public ChannelState(OpenChannel channel, ChannelTile tile, ServerDefinition? server)
+        public ChannelState(OpenChannel channel, ChannelPanel tile, ServerDefinition? server)
         {
             Channel = channel;
             Tile = tile;

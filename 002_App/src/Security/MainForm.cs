@@ -15,9 +15,9 @@ internal sealed partial class MainForm : Form
     private readonly CancellationTokenSource lifetime = new();
     private readonly LogoCache logoCache;
     private readonly RecordingArchive archive;
-    private readonly AudioEngine audio;
+    private readonly VoiceTransmitter audio;
     private readonly PttRouter router = new();
-    private readonly HotkeyManager pttKey;
+    private readonly PttHotkeyMonitor pttKey;
     private readonly ConcurrentDictionary<string, ChannelState> cards = new();
     private readonly List<ServerDefinition> servers = [];
     private readonly SnapCardPanel host = new() { Dock = DockStyle.Fill };
@@ -62,10 +62,10 @@ internal sealed partial class MainForm : Form
     private readonly SemaphoreSlim configurationLock = new(1, 1);
     private readonly HttpClient updateHttp = UpdateClient.CreateHttp();
     private readonly Button versionButton = Action(StringTable.LoadString40());
-    private readonly Version? currentVersion = typeof(AppMarker).Assembly.GetName().Version;
+    private readonly Version? currentVersion = typeof(Program).Assembly.GetName().Version;
     private DateTime nextAutomaticUpdateCheck = DateTime.UtcNow.AddSeconds(30);
     private UpdateRelease? availableUpdate;
-    private UpdateHandoff? updateHandoff;
+    private UpdateInstaller? updateHandoff;
     private bool releaseCheckActive;
     private bool updateInstallPending;
     private bool exiting;
@@ -97,17 +97,17 @@ internal sealed partial class MainForm : Form
     /// </summary>
     public MainForm()
     {
-        workspaceStore = new(AppPaths.ApplicationDirectory);
-        http = AppPaths.CreateWebClient();
-        logoCache = new(Path.Combine(AppPaths.ApplicationDirectory, StringTable.LoadString36()));
+        workspaceStore = new(StorageHelper.HistoryFolder);
+        http = StorageHelper.CreateHttpClient();
+        logoCache = new(Path.Combine(StorageHelper.HistoryFolder, StringTable.LoadString36()));
         audio = new();
         pttKey = new();
-        provisioningUrl = AppPaths.ProvisioningUrl();
+        provisioningUrl = StorageHelper.GetOrCreateMachineId();
         workspace = workspaceStore.Load();
         try
         {
             string historyPath = string.IsNullOrWhiteSpace(workspace.HistoryDirectory)
-                ? AppPaths.DefaultHistoryDirectory
+                ? StorageHelper.DefaultHistoryDirectory
                 : workspace.HistoryDirectory!;
             // Retention size is stored in gigabytes; the long casts make the multiplication
             // 64-bit, so 5 GB gives 5 × 1024³ = 5,368,709,120 bytes without int overflow.
@@ -121,11 +121,11 @@ internal sealed partial class MainForm : Form
             // Only path and access errors are caught here; the fallback uses the same retention
             // limits with the default directory.
             archive = new RecordingArchive(
-                AppPaths.DefaultHistoryDirectory,
+                StorageHelper.DefaultHistoryDirectory,
                 workspace.HistoryDays,
                 (long)workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
             historyFailure = StringTable.LoadString41();
-            AppPaths.Log(historyFailure + StringTable.LoadString17() + exception.Message);
+            StorageHelper.AppendLog(historyFailure + StringTable.LoadString17() + exception.Message);
         }
         Text = StringTable.LoadString42() + currentVersion?.ToString(3);
         Font = new Font(StringTable.LoadString25(), 10F);
@@ -136,12 +136,12 @@ internal sealed partial class MainForm : Form
         // Icon extraction failure is ignored so the form still opens with the default icon.
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         BuildUi();
-        audio.AddError(Audio_Error);
-        audio.AddCaptured(Audio_Captured);
+        audio.ErrorReported += Audio_Error;
+        audio.AudioFrameCaptured += Audio_Captured;
         archive.Error += Archive_Error;
-        pttKey.Configure(workspace.PttKey, workspace.PttModifiers);
-        pttKey.AddPressed(PttKey_KeyDown);
-        pttKey.AddReleased(EndTransmit);
+        pttKey.SetHotkey(workspace.PttKey, workspace.PttModifiers);
+        pttKey.PttPressed += PttKey_KeyDown;
+        pttKey.PttReleased += EndTransmit;
         // The hotkey stays suspended until Form_Shown has restored channels and audio, so a key
         // press during startup cannot start a transmit.
         pttKey.SetSuspended(true);
@@ -320,11 +320,11 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception exception)
         {
-            AppPaths.Log(StringTable.LoadString221() + exception.Message);
+            StorageHelper.AppendLog(StringTable.LoadString221() + exception.Message);
         }
         try
         {
-            string? address = AppPaths.ReadProvisioningAddress();
+            string? address = StorageHelper.LoadSecret();
             if (address is not null)
             {
                 Provisioning saved = Provisioning.Parse(address, provisioningUrl);
@@ -333,7 +333,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception exception)
         {
-            AppPaths.Log(StringTable.LoadString222() + exception.Message);
+            StorageHelper.AppendLog(StringTable.LoadString222() + exception.Message);
         }
         // Closing may have begun while the saved provisioning was being applied.
         if (exiting) return;
@@ -347,12 +347,12 @@ internal sealed partial class MainForm : Form
         LoadWebCards();
         try
         {
-            audio.Apply(workspace.InputDevice, workspace.OutputDevice);
+            audio.Reconfigure(workspace.InputDevice, workspace.OutputDevice);
         }
         catch (Exception exception)
         {
             footerStatus = StringTable.LoadString223() + exception.Message;
-            AppPaths.Log(footerStatus);
+            StorageHelper.AppendLog(footerStatus);
         }
         pttKey.SetSuspended(false);
         ticker.Start();
@@ -375,13 +375,13 @@ internal sealed partial class MainForm : Form
         // transmit stop happen here on the UI thread.
         if (Interlocked.Exchange(ref audioRestartPending, 0) != 0)
         {
-            pttKey.ReleaseAll();
+            pttKey.DisarmAll();
             EndTransmit();
         }
         if (DateTime.UtcNow > nextAudioDevicePoll)
         {
             nextAudioDevicePoll = DateTime.UtcNow.AddSeconds(5);
-            audio.Poll();
+            audio.StartPlayback();
         }
         if (DateTime.UtcNow > nextConfigurationCheckUtc)
         {
@@ -395,7 +395,7 @@ internal sealed partial class MainForm : Form
 
     private void Form_Deactivate(object? sender, EventArgs e)
     {
-        pttKey.OwnerDeactivated();
+        pttKey.ResetState();
     }
 
     /// <summary>
@@ -430,7 +430,7 @@ internal sealed partial class MainForm : Form
         catch (Exception exception)
         {
             nextAutomaticUpdateCheck = DateTime.UtcNow.AddMinutes(30);
-            AppPaths.Log(StringTable.LoadString234() + exception.Message);
+            StorageHelper.AppendLog(StringTable.LoadString234() + exception.Message);
             if (manual && !exiting)
             {
                 MessageBox.Show(this, StringTable.LoadString235() + exception.Message,
@@ -480,7 +480,7 @@ internal sealed partial class MainForm : Form
             // The default button is No, so pressing Enter does not start an install.
             if (MessageBox.Show(this, message, StringTable.LoadString242(), MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-            using UpdateDialog progress = new(new UpdateClient(updateHttp), release);
+            using UpdateDownloadForm progress = new(new UpdateClient(updateHttp), release);
             if (progress.ShowDialog(this) != DialogResult.OK || progress.Handoff is null) return;
             updateHandoff = progress.Handoff;
             Close();
@@ -542,7 +542,7 @@ internal sealed partial class MainForm : Form
     {
         if (exiting || cards.ContainsKey(channel.Key)) return;
         if (server is not null) channel.Name = server.Name;
-        ChannelTile tile = new(channel);
+        ChannelPanel tile = new(channel);
         ChannelState card = new(channel, tile, server);
         if (server is not null)
         {
@@ -561,26 +561,26 @@ internal sealed partial class MainForm : Form
         Point position = host.GetCardPosition(tile);
         channel.WorkspaceX = position.X;
         channel.WorkspaceY = position.Y;
-        audio.SetOutputMuted(channel.Key, channel.Muted);
-        tile.Transmit.CheckedChanged += (_, _) =>
+        audio.SetSourceMuted(channel.Key, channel.Muted);
+        tile.TransmitCheck.CheckedChanged += (_, _) =>
         {
-            channel.Transmit = tile.Transmit.Checked;
+            channel.Transmit = tile.TransmitCheck.Checked;
             SaveWorkspace();
         };
-        tile.Record.CheckedChanged += (_, _) =>
+        tile.RecordCheck.CheckedChanged += (_, _) =>
         {
-            channel.Record = tile.Record.Checked;
+            channel.Record = tile.RecordCheck.Checked;
             card.Session?.SetRecording(channel.Record);
             if (!channel.Record) archive.EndChannel(channel.Key);
             SaveWorkspace();
         };
-        tile.Speaker.CheckedChanged += (_, _) =>
+        tile.ListenCheck.CheckedChanged += (_, _) =>
         {
-            channel.Muted = !tile.Speaker.Checked;
-            audio.SetOutputMuted(channel.Key, channel.Muted);
+            channel.Muted = !tile.ListenCheck.Checked;
+            audio.SetSourceMuted(channel.Key, channel.Muted);
             SaveWorkspace();
         };
-        tile.AddRemoveRequested(async () =>
+        tile.LeaveRequested += async () =>
         {
             // Transmit is stopped before removal so the router does not keep sending to a session
             // that is being disposed.
@@ -588,9 +588,9 @@ internal sealed partial class MainForm : Form
             workspace.Channels.Remove(channel);
             SaveWorkspace();
             await RemoveChannelAsync(channel.Key);
-        });
-        tile.AddHistoryRequested(() => OpenHistory(channel.Key, channel.Name));
-        tile.AddPushToTalkChanged(pressed => pttKey.SetChannelButtonDown(channel.Key, pressed));
+        };
+        tile.SettingsRequested += () => OpenHistory(channel.Key, channel.Name);
+        tile.HeldChanged += pressed => pttKey.SetActiveChannel(channel.Key, pressed);
         if (card.Session is not null)
         {
             ChannelSession currentSession = card.Session;
@@ -603,7 +603,7 @@ internal sealed partial class MainForm : Form
                     return;
                 }
                 card.Speaker = frame.Speaker;
-                audio.Enqueue(frame.Key, frame.User, frame.Pcm);
+                audio.QueueIncomingAudio(frame.Key, frame.User, frame.Pcm);
                 if (channel.Record) archive.Add(channel.Key, channel.Name, frame.Speaker,
                     StringTable.LoadString224(), frame.Pcm, frame.End);
             };
@@ -616,13 +616,13 @@ internal sealed partial class MainForm : Form
                     currentSession.SetRecording(channel.Record);
                     return;
                 }
-                audio.EndChannel(channel.Key);
-                audio.SetOutputMuted(channel.Key, channel.Muted);
+                audio.RemoveSource(channel.Key);
+                audio.SetSourceMuted(channel.Key, channel.Muted);
                 archive.EndChannel(channel.Key);
             };
             currentSession.Error += error =>
             {
-                AppPaths.Log(channel.Name + StringTable.LoadString225() + error);
+                StorageHelper.AppendLog(channel.Name + StringTable.LoadString225() + error);
                 card.LastError = error;
             };
             currentSession.Start();
@@ -637,7 +637,7 @@ internal sealed partial class MainForm : Form
         if (!cards.TryRemove(key, out ChannelState? card)) return;
         host.RemoveCard(card.Tile);
         card.Tile.Dispose();
-        audio.EndChannel(key);
+        audio.RemoveSource(key);
         archive.EndChannel(key);
         if (card.Session is not null)
         {
@@ -647,7 +647,7 @@ internal sealed partial class MainForm : Form
 
     private void ResetTransmit()
     {
-        pttKey.ReleaseAll();
+        pttKey.DisarmAll();
         EndTransmit();
     }
 
@@ -655,7 +655,7 @@ internal sealed partial class MainForm : Form
     {
         foreach (ChannelState card in cards.Values)
         {
-            card.Tile.Transmit.Checked = transmit;
+            card.Tile.TransmitCheck.Checked = transmit;
         }
     }
 
@@ -671,7 +671,7 @@ internal sealed partial class MainForm : Form
             string status = card.Session?.Ready == true && !card.Session.CanTransmit
                 ? StringTable.LoadString58()
                 : card.Session?.Status ?? StringTable.LoadString57();
-            card.Tile.SetState(card.Channel.Name, status, card.Speaker,
+            card.Tile.ShowState(card.Channel.Name, status, card.Speaker,
                 activeTransmit.Contains(card.Channel.Key), card.Session?.Busy ?? false,
                 card.Session?.Ready ?? false);
         }
@@ -693,7 +693,7 @@ internal sealed partial class MainForm : Form
         int transmitCount = cards.Values.Count(card => card.Channel.Transmit);
         int readyCount = cards.Values.Count(card => card.Session?.Ready ?? false);
         string readiness = StringTable.LoadString61() +
-            SettingsDialog.FormatHotkey(workspace.PttKey, workspace.PttModifiers) +
+            SettingsForm.FormatHotkey(workspace.PttKey, workspace.PttModifiers) +
             StringTable.LoadString62() + transmitCount + StringTable.LoadString63() + readyCount +
             StringTable.LoadString64() + cards.Count + StringTable.LoadString65();
         string[] messages =
@@ -726,19 +726,19 @@ internal sealed partial class MainForm : Form
             // Mouse capture keeps the press active if the pointer leaves the button; losing
             // capture releases it.
             pttButton.Capture = true;
-            pttKey.SetButtonDown(true);
+            pttKey.SetHeld(true);
         }
     }
 
     private void PttButton_MouseUp(object? sender, MouseEventArgs e)
     {
-        pttKey.SetButtonDown(false);
+        pttKey.SetHeld(false);
         pttButton.Capture = false;
     }
 
     private void PttButton_MouseCaptureChanged(object? sender, EventArgs e)
     {
-        if (!pttButton.Capture) pttKey.SetButtonDown(false);
+        if (!pttButton.Capture) pttKey.SetHeld(false);
     }
 
     /// <summary>
@@ -751,11 +751,11 @@ internal sealed partial class MainForm : Form
         EndTransmit();
         try
         {
-            using SettingsDialog form = new(workspace, SetHistoryDirectoryAsync);
+            using SettingsForm form = new(workspace, SetHistoryDirectoryAsync);
             if (form.ShowDialog(this) != DialogResult.OK) return;
             SaveWorkspace();
-            pttKey.Configure(workspace.PttKey, workspace.PttModifiers);
-            audio.Apply(workspace.InputDevice, workspace.OutputDevice);
+            pttKey.SetHotkey(workspace.PttKey, workspace.PttModifiers);
+            audio.Reconfigure(workspace.InputDevice, workspace.OutputDevice);
             // Retention limits are converted from gigabytes to bytes as in the constructor.
             archive.SetRetention(workspace.HistoryDays, (long)workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
         }
@@ -775,7 +775,7 @@ internal sealed partial class MainForm : Form
         EndTransmit();
         try
         {
-            using HistoryDialog form = new(archive, key, name);
+            using RecordingListForm form = new(archive, key, name);
             form.ShowDialog(this);
         }
         finally
@@ -849,7 +849,7 @@ internal sealed partial class MainForm : Form
         long request = Interlocked.Increment(ref provisioningRequestCount);
         Uri uri = ProvisioningContract.BuildUri(provisioningUrl, StringTable.LoadString236());
         // The response is limited to 2 MiB (2,097,152 bytes).
-        byte[] bytes = await AppPaths.GetBytesAsync(http, uri, 2097152, lifetime.Token).ConfigureAwait(false);
+        byte[] bytes = await StorageHelper.DownloadBytesAsync(http, uri, 2097152, lifetime.Token).ConfigureAwait(false);
         Provisioning invitation = Provisioning.Parse(Encoding.UTF8.GetString(bytes), provisioningUrl) with
         {
             Revision = request,
@@ -916,7 +916,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception exception)
         {
-            AppPaths.Log(StringTable.LoadString298() + exception.Message);
+            StorageHelper.AppendLog(StringTable.LoadString298() + exception.Message);
         }
         finally
         {
@@ -1022,14 +1022,14 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception exception)
         {
-            AppPaths.Log(StringTable.LoadString69() + exception.Message);
+            StorageHelper.AppendLog(StringTable.LoadString69() + exception.Message);
         }
     }
 
     private Task<byte[]> DownloadLogoAsync(Uri uri, CancellationToken cancellation)
     {
         // Logo downloads are limited to 5 MiB (5,242,880 bytes).
-        return AppPaths.GetBytesAsync(http, uri, 5242880, cancellation);
+        return StorageHelper.DownloadBytesAsync(http, uri, 5242880, cancellation);
     }
 
     private void SaveWorkspace()
@@ -1042,7 +1042,7 @@ internal sealed partial class MainForm : Form
         catch (Exception exception)
         {
             ShowNotice(StringTable.LoadString70() + exception.Message);
-            AppPaths.Log(exception.Message);
+            StorageHelper.AppendLog(exception.Message);
         }
     }
 
@@ -1065,12 +1065,12 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception exception)
         {
-            AppPaths.Log(StringTable.LoadString243() + exception.Message);
+            StorageHelper.AppendLog(StringTable.LoadString243() + exception.Message);
             // When the workspace cannot be saved before an update, the update is cancelled and the
             // app stays open rather than losing the layout.
             if (updateHandoff is not null)
             {
-                updateHandoff.Cancel();
+                updateHandoff.WriteCompletionMarker();
                 updateHandoff = null;
                 MessageBox.Show(this, StringTable.LoadString244() + exception.Message, StringTable.LoadString212());
                 return;
@@ -1094,12 +1094,12 @@ internal sealed partial class MainForm : Form
             await archive.DisposeAsync();
             // The update handoff starts only after every session and the archive have been
             // disposed; any error cancels it.
-            updateHandoff?.Start();
+            updateHandoff?.WriteUpdateMarker();
         }
         catch (Exception exception)
         {
-            updateHandoff?.Cancel();
-            AppPaths.Log(StringTable.LoadString245() + exception.Message);
+            updateHandoff?.WriteCompletionMarker();
+            StorageHelper.AppendLog(StringTable.LoadString245() + exception.Message);
         }
         finally
         {

@@ -206,7 +206,7 @@ internal sealed class SnapCardPanel : Panel{
 		// Swap is decided by the dragged tile's centre, and only between channel tiles of
 		// identical size, so the two can trade positions without overlapping others.
 		var hit = target+new Size(dropped.Control.Width/2,dropped.Control.Height/2);
-		var other = cards.Values.FirstOrDefault(c=>!ReferenceEquals(c,dropped) && c.Control is ChannelTile && dropped.Control is ChannelTile && c.Control.Size == dropped.Control.Size && c.Bounds.Contains(hit));
+		var other = cards.Values.FirstOrDefault(c=>!ReferenceEquals(c,dropped) && c.Control is ChannelPanel && dropped.Control is ChannelPanel && c.Control.Size == dropped.Control.Size && c.Bounds.Contains(hit));
 		if(other != null){
 			var pt = dropped.Position;
 			Move(dropped,other.Position);

@@ -80,6 +80,7 @@ internal sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private long appliedRevision;
     private Provisioning? latestProvisioning;
+    private string? provisioningReply;
     private DateTime nextPlaybackCheck = DateTime.MinValue;
     private DateTime nextRefresh = DateTime.MinValue;
     private string voiceStatus = StringTable.GetText19();

@@ -253,6 +253,33 @@ partial class MainForm
     }
 
     /// <summary>
+    /// Runs under the refresh gate: gets provisioning, applies it, keeps the reply for the next
+    /// start and shows the logo it names. A failure becomes the refresh message and goes to the log.
+    /// </summary>
+    private async Task RefreshDirectoryAsync()
+    {
+        await this.refreshGate.WaitAsync();
+        try
+        {
+            if (this.closing) return;
+            Provisioning provisioning = await this.GetProvisioningTask();
+            if (this.closing) return;
+            await this.ApplyProvisioningAsync(provisioning);
+            StorageHelper.SaveSecret(this.provisioningReply!);
+            this.LoadLogo(await this.logoCache.ResolveAsync(provisioning.LogoUrl, this.DownloadAsync, IsValidLogo, this.lifetime.Token));
+            this.refreshMessage = StringTable.GetText19();
+        }
+        catch (Exception exception)
+        {
+            // Errors while closing, such as the cancelled download, are not reported.
+            if (this.closing) return;
+            this.refreshMessage = exception.Message;
+            StorageHelper.AppendLog(exception.Message);
+        }
+        finally { this.refreshGate.Release(); }
+    }
+
+    /// <summary>
     /// Returns the running download if there is one, so simultaneous callers share one request.
     /// </summary>
     private Task<Provisioning> GetProvisioningTask()
@@ -297,7 +324,10 @@ partial class MainForm
         // The reply is capped at 2 MB.
         byte[] bytes = await StorageHelper.DownloadBytesAsync(this.httpClient, address,
             2 * 1024 * 1024, this.lifetime.Token).ConfigureAwait(false);
-        return Provisioning.Parse(Encoding.UTF8.GetString(bytes), this.machineId) with { Revision = request };
+        Provisioning provisioning = Provisioning.Parse(Encoding.UTF8.GetString(bytes), this.machineId) with { Revision = request };
+        // Kept for the refresh that applies it, which stores it for the next start.
+        this.provisioningReply = Encoding.UTF8.GetString(bytes);
+        return provisioning;
     }
 
     /// <summary>

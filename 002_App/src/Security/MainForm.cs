@@ -76,6 +76,7 @@ internal sealed partial class MainForm : Form
     private long provisioningRequestCount;
     private long provisioningRevision;
     private Provisioning? currentProvisioning;
+    private string? provisioningReply;
     private DateTime nextAudioDevicePoll = DateTime.MinValue;
     private DateTime nextConfigurationCheckUtc = DateTime.MinValue;
     private string footerStatus = StringTable.LoadString19();
@@ -791,6 +792,37 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
+    /// Runs under the configuration gate: gets provisioning, applies it, keeps the reply for the
+    /// next start and shows the logo it names. A failure becomes the configuration status and goes
+    /// to the log.
+    /// </summary>
+    private async Task RefreshConfigurationAsync()
+    {
+        await configurationLock.WaitAsync();
+        try
+        {
+            if (exiting) return;
+            Provisioning provisioning = await StartProvisioningRequest();
+            if (exiting) return;
+            await ApplyProvisioningAsync(provisioning);
+            StorageHelper.SaveSecret(provisioningReply!);
+            LoadLogo(await logoCache.ResolveAsync(provisioning.LogoUrl, DownloadLogoAsync, IsUsableLogo, lifetime.Token));
+            configurationStatus = StringTable.LoadString19();
+        }
+        catch (Exception exception)
+        {
+            // Errors while closing, such as the cancelled download, are not reported.
+            if (exiting) return;
+            configurationStatus = exception.Message;
+            StorageHelper.AppendLog(exception.Message);
+        }
+        finally
+        {
+            configurationLock.Release();
+        }
+    }
+
+    /// <summary>
     /// Joins an in-flight provisioning request or starts a new one, so concurrent callers share one
     /// download.
     /// </summary>
@@ -854,6 +886,8 @@ internal sealed partial class MainForm : Form
         {
             Revision = request,
         };
+        // Kept for the refresh that applies it, which stores it for the next start.
+        provisioningReply = Encoding.UTF8.GetString(bytes);
         return invitation;
     }
 

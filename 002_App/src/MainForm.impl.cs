@@ -490,7 +490,8 @@ partial class MainForm
                 StorageHelper.AppendLog(StringTable.GetText160() + exception.Message);
             }
         }
-        finally { this.closed = true; this.httpClient.Dispose(); this.updateHttp.Dispose(); this.logoBox.Image?.Dispose(); this.Close(); }
+        // Mono ignores Close on a disabled form, so the form is enabled again for the last Close.
+        finally { this.closed = true; this.httpClient.Dispose(); this.updateHttp.Dispose(); this.logoBox.Image?.Dispose(); this.Enabled = true; this.Close(); }
     }
 
     private async Task SetHistoryDirectoryAsync(string path)

@@ -1142,6 +1142,8 @@ internal sealed partial class MainForm : Form
             updateHttp.Dispose();
             buttonToolTip.Dispose();
             logo.Image?.Dispose();
+            // Mono ignores Close on a disabled form, so the form is enabled again for the last Close.
+            Enabled = true;
             Close();
         }
     }

@@ -72,7 +72,7 @@ partial class MainForm
             this.SaveWorkspace();
         };
         panel.ListenCheck.CheckedChanged += delegate { channel.Muted = !panel.ListenCheck.Checked; this.voice.SetSourceMuted(channel.Key, channel.Muted); this.SaveWorkspace(); };
-        panel.AddLeaveRequested(async () =>
+        panel.LeaveRequested += async () =>
         {
             // Transmission is cancelled before leaving, so the router does not keep a session that
             // is about to be disposed.
@@ -80,9 +80,9 @@ partial class MainForm
             this.workspace.Channels.Remove(channel);
             this.SaveWorkspace();
             await this.CloseChannelAsync(channel.Key);
-        });
-        panel.AddSettingsRequested(() => this.ShowRecordings(channel.Key, channel.Name));
-        panel.AddTransmitHeld(held => this.hotkeys.SetActiveChannel(channel.Key, held));
+        };
+        panel.SettingsRequested += () => this.ShowRecordings(channel.Key, channel.Name);
+        panel.HeldChanged += held => this.hotkeys.SetActiveChannel(channel.Key, held);
         if (state.Session is not null)
         {
             ChannelSession session = state.Session;
@@ -151,7 +151,7 @@ partial class MainForm
         catch (Exception exception)
         {
             // Transmission is ended on failure so no session stays keyed.
-            this.voice.EndTransmit(this.pttRouter.End);
+            this.voice.StopTransmit(this.pttRouter.End);
             this.voiceStatus = StringTable.GetText53() + exception.Message;
             StorageHelper.AppendLog(exception.Message);
         }
@@ -174,7 +174,7 @@ partial class MainForm
 	/// </summary>
 	private void StopTransmit()
     {
-        this.voice.EndTransmit(this.pttRouter.End);
+        this.voice.StopTransmit(this.pttRouter.End);
         if (this.voiceStatus.StartsWith(StringTable.GetText56(), StringComparison.Ordinal)) this.voiceStatus = StringTable.GetText57();
         foreach (ChannelState listener in this.channels.Values)
             if (listener.Channel.Record)
@@ -253,6 +253,33 @@ partial class MainForm
     }
 
     /// <summary>
+    /// Runs under the refresh gate: gets provisioning, applies it, keeps the reply for the next
+    /// start and shows the logo it names. A failure becomes the refresh message and goes to the log.
+    /// </summary>
+    private async Task RefreshDirectoryAsync()
+    {
+        await this.refreshGate.WaitAsync();
+        try
+        {
+            if (this.closing) return;
+            Provisioning provisioning = await this.GetProvisioningTask();
+            if (this.closing) return;
+            await this.ApplyProvisioningAsync(provisioning);
+            StorageHelper.SaveSecret(this.provisioningReply!);
+            this.LoadLogo(await this.logoCache.ResolveAsync(provisioning.LogoUrl, this.DownloadAsync, IsValidLogo, this.lifetime.Token));
+            this.refreshMessage = StringTable.GetText19();
+        }
+        catch (Exception exception)
+        {
+            // Errors while closing, such as the cancelled download, are not reported.
+            if (this.closing) return;
+            this.refreshMessage = exception.Message;
+            StorageHelper.AppendLog(exception.Message);
+        }
+        finally { this.refreshGate.Release(); }
+    }
+
+    /// <summary>
     /// Returns the running download if there is one, so simultaneous callers share one request.
     /// </summary>
     private Task<Provisioning> GetProvisioningTask()
@@ -297,7 +324,10 @@ partial class MainForm
         // The reply is capped at 2 MB.
         byte[] bytes = await StorageHelper.DownloadBytesAsync(this.httpClient, address,
             2 * 1024 * 1024, this.lifetime.Token).ConfigureAwait(false);
-        return Provisioning.Parse(Encoding.UTF8.GetString(bytes), this.machineId) with { Revision = request };
+        Provisioning provisioning = Provisioning.Parse(Encoding.UTF8.GetString(bytes), this.machineId) with { Revision = request };
+        // Kept for the refresh that applies it, which stores it for the next start.
+        this.provisioningReply = Encoding.UTF8.GetString(bytes);
+        return provisioning;
     }
 
     /// <summary>
@@ -309,7 +339,7 @@ partial class MainForm
         ServerAccessCheck check = new() { server = server, owner = this, provisioning = await this.GetProvisioningAsync(token).ConfigureAwait(false) };
         token.ThrowIfCancellationRequested();
         // If a newer provisioning was already applied, it is used instead of this older download.
-        if (check.provisioning.Revision < Interlocked.Read(in this.appliedRevision) && this.latestProvisioning is not null) check.provisioning = this.latestProvisioning;
+        if (check.provisioning.Revision < Interlocked.Read(ref this.appliedRevision) && this.latestProvisioning is not null) check.provisioning = this.latestProvisioning;
         if (!this.channels.TryGetValue(state.Channel.Key, out ChannelState? current) || !ReferenceEquals(current, state)) return null;
         ServerDefinition? updated = check.provisioning.Servers.FirstOrDefault(check.SameAccessAs);
         bool withdrawn = !this.linked && check.provisioning.Linked && check.server.Access.IsPublicTest;
@@ -460,7 +490,8 @@ partial class MainForm
                 StorageHelper.AppendLog(StringTable.GetText160() + exception.Message);
             }
         }
-        finally { this.closed = true; this.httpClient.Dispose(); this.updateHttp.Dispose(); this.logoBox.Image?.Dispose(); this.Close(); }
+        // Mono ignores Close on a disabled form, so the form is enabled again for the last Close.
+        finally { this.closed = true; this.httpClient.Dispose(); this.updateHttp.Dispose(); this.logoBox.Image?.Dispose(); this.Enabled = true; this.Close(); }
     }
 
     private async Task SetHistoryDirectoryAsync(string path)

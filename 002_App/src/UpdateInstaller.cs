@@ -125,8 +125,9 @@ sealed class UpdateInstaller
                 string installerPath = Path.Combine(workspace, StringTable.GetText122());
                 using (Process parent = Process.GetProcessById(plan.ParentId)) {
                     // Comparing start times as well as the id keeps a reused process id from being
-                    // taken for the requester; the check is exact to the tick.
-                    if (parent.StartTime.ToUniversalTime().Ticks != plan.ParentStartedUtcTicks) throw new InvalidDataException(StringTable.GetText123());
+                    // taken for the requester. Mono derives a start time from the uptime, which
+                    // two processes read up to its 10 ms step apart, so 100 ms are allowed.
+                    if (Math.Abs(parent.StartTime.ToUniversalTime().Ticks - plan.ParentStartedUtcTicks) > TimeSpan.TicksPerMillisecond * 100) throw new InvalidDataException(StringTable.GetText123());
                     // This file is the handshake RunUpdateAsync polls for; it is written only
                     // after the plan and parent checks pass.
                     File.WriteAllText(Path.Combine(workspace, StringTable.GetText124()), StringTable.GetText124());

@@ -37,6 +37,22 @@ public class RecordingArchiveTests
     }
 
     [Fact]
+    public async Task TalkingOverAReceivedBurstKeepsBothWhole()
+    {
+        var archive = new RecordingArchive(RecordingArchive.PrepareDirectory(NewFolder()), 30, long.MaxValue);
+        for (var i = 0; i < 10; i++)
+        {
+            archive.Add("a", "A", "Ann", "in", Frame, false);
+            archive.Add("a", "A", "Me", "out", Frame, false);
+        }
+        archive.Add("a", "A", "Me", "out", [], true);   // the transmit's end marker closes only its own burst
+        archive.Add("a", "A", "Ann", "in", Frame, true);
+        await archive.DisposeAsync();
+        Assert.Equal(new[] { "Ann/in/0.22", "Me/out/0.2" },
+            archive.List("a", 10).Select(r => FormattableString.Invariant($"{r.Speaker}/{r.Direction}/{r.Seconds}")).OrderBy(text => text));
+    }
+
+    [Fact]
     public async Task RetentionRemovesOldAndOversizeRecordings()
     {
         var folder = RecordingArchive.PrepareDirectory(NewFolder());

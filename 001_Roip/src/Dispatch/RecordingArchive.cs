@@ -14,7 +14,8 @@ public sealed class RecordingArchive : IAsyncDisposable
     private static readonly WaveFormat Format = new(48000, 16, 1);
     // Frames that do not fit are dropped and counted rather than blocking the caller.
     private readonly Channel<Action> queue = Channel.CreateBounded<Action>(new BoundedChannelOptions(4096) { SingleReader = true });
-    private readonly Dictionary<string, (RecordingInfo Info, WaveFileWriter Writer)> open = new();
+    // One burst per channel and direction, so talking over a received burst splits neither.
+    private readonly Dictionary<(string Channel, string Direction), (RecordingInfo Info, WaveFileWriter Writer)> open = new();
     private readonly Task writer;
     private volatile string directory;
     private int retentionDays;
@@ -45,7 +46,7 @@ public sealed class RecordingArchive : IAsyncDisposable
     }
 
     /// <summary>
-    /// A burst ends on end, on a change of speaker or direction, or on EndChannel. An empty frame
+    /// A burst ends on end, on a change of speaker, or on EndChannel. An empty frame
     /// only carries the end marker.
     /// </summary>
     public void Add(string channelKey, string channelName, string speaker, string direction, byte[] pcm, bool end)
@@ -55,7 +56,10 @@ public sealed class RecordingArchive : IAsyncDisposable
             Interlocked.Increment(ref dropped);
     }
 
-    public void EndChannel(string key) => Post(() => Close(key));
+    public void EndChannel(string key) => Post(() =>
+    {
+        foreach (var slot in open.Keys.Where(slot => slot.Channel == key).ToList()) Close(slot);
+    });
 
     public void SetRetention(int days, long maxBytes) => Post(() =>
     {
@@ -141,27 +145,28 @@ public sealed class RecordingArchive : IAsyncDisposable
 
     private void Write(string key, string name, string speaker, string direction, byte[] pcm, bool end, DateTimeOffset at)
     {
-        if (open.TryGetValue(key, out var current) && (current.Info.Speaker != speaker || current.Info.Direction != direction))
-            Close(key);
+        var slot = (key, direction);
+        if (open.TryGetValue(slot, out var current) && current.Info.Speaker != speaker)
+            Close(slot);
         if (pcm.Length > 0)
         {
-            if (!open.TryGetValue(key, out current))
+            if (!open.TryGetValue(slot, out current))
             {
                 Directory.CreateDirectory(directory);
                 var id = at.UtcDateTime.ToString("yyyyMMdd-HHmmss-fff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 var path = Path.Combine(directory, id + ".wav");
-                open[key] = current = (new RecordingInfo(id, key, name, speaker, direction, at, 0, path), new WaveFileWriter(path, Format));
+                open[slot] = current = (new RecordingInfo(id, key, name, speaker, direction, at, 0, path), new WaveFileWriter(path, Format));
             }
             current.Writer.Write(pcm, 0, pcm.Length);
         }
-        if (end) Close(key);
+        if (end) Close(slot);
     }
 
     /// <summary>The JSON is written only after the WAV is complete, so List never shows a recording in progress.</summary>
-    private void Close(string key)
+    private void Close((string, string) slot)
     {
-        if (!open.TryGetValue(key, out var current)) return;
-        open.Remove(key);
+        if (!open.TryGetValue(slot, out var current)) return;
+        open.Remove(slot);
         var seconds = current.Writer.Length / (double)Format.AverageBytesPerSecond;
         current.Writer.Dispose();
         File.WriteAllText(Path.ChangeExtension(current.Info.FilePath, ".json"), JsonSerializer.Serialize(current.Info with { Seconds = seconds }));

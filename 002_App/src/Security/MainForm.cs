@@ -1141,7 +1141,8 @@ internal sealed partial class MainForm : Form
             http.Dispose();
             updateHttp.Dispose();
             buttonToolTip.Dispose();
-            logo.Image?.Dispose();
+            // Taken off the picture box before it is disposed, as a last paint would still draw it.
+            using (logo.Image) logo.Image = null;
             // Mono ignores Close on a disabled form, so the form is enabled again for the last Close.
             Enabled = true;
             Close();

@@ -28,7 +28,7 @@ internal static class StringTable
     public static string LoadString52() => nameof(LoadString52);
     public static string LoadString53() => nameof(LoadString53);
     public static string LoadString54() => App.Text.StringTable.GetText55();   // recording direction: both tables name one value
-    public static string LoadString55() => nameof(LoadString55);
+    public static string LoadString55() => LoadString50();   // EndTransmit looks for the transmitting status by its start
     public static string LoadString56() => nameof(LoadString56);
     public static string LoadString57() => nameof(LoadString57);
     public static string LoadString58() => nameof(LoadString58);

@@ -1,0 +1,146 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace App.Tests;
+
+/// <summary>
+/// Runs windows as Program does, on their own UI thread, with a fresh data folder, the speaker
+/// WAV in a temporary file, and a provisioning reply (with the logo it names) served on this machine.
+/// </summary>
+internal sealed class MainWindowHost : IDisposable
+{
+    private static readonly byte[] Logo = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+    private readonly HttpListener listener = new();
+
+    // Mono runs the windows of a process on one thread: every window gets it in turn.
+    private static readonly BlockingCollection<Action> UiWork = new();
+
+    static MainWindowHost()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
+        Thread thread = new(() =>
+        {
+            WinFormsSetup.ApplyVisualDefaults();
+            foreach (Action work in UiWork.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public MainWindowHost()
+    {
+        Url = "http://127.0.0.1:" + FreePort();
+        listener.Prefixes.Add(Url + "/");
+        listener.Start();
+        _ = Task.Run(ServeAsync);
+        Environment.SetEnvironmentVariable("ROIP_PROVISIONING_URL", Url);
+        Environment.SetEnvironmentVariable("ROIP_AUDIO_OUT", SpeakerFile);
+        if (Directory.Exists(StorageHelper.HistoryFolder)) Directory.Delete(StorageHelper.HistoryFolder, true);
+        Directory.CreateDirectory(StorageHelper.HistoryFolder);
+    }
+
+    public string Url { get; }
+    public string SpeakerFile { get; } = Temp() + ".wav";
+    public string Reply { get; set; } = "";
+
+    public static string Temp() => Path.Combine(Path.GetTempPath(), "roip-app-" + Guid.NewGuid().ToString("N"));
+
+    public static int FreePort()
+    {
+        TcpListener probe = new(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>A reply naming channels (id, name, port) on this machine, each with its own login.</summary>
+    public string Provisioning(bool linked, params (string Id, string Name, int Port)[] channels) =>
+        $"{{\"linked\": {(linked ? "true" : "false")}, \"logo_url\": \"{Url}/logo.png\", \"channels\": [" + string.Join(",", channels.Select(channel =>
+            $"{{\"id\": \"{channel.Id}\", \"name\": \"{channel.Name}\", \"host\": \"localhost\", \"port\": {channel.Port}, \"login\": \"console-{channel.Id}\", \"password\": \"{VoiceServer.Password}\"}}")) + "]}";
+
+    /// <summary>Shows the form, runs the script on its UI thread, then closes it as the user does.</summary>
+    public static void Run<T>(Func<T> create, Func<T, Task> script) where T : Form
+    {
+        Exception? failure = null;
+        using ManualResetEventSlim closed = new();
+        UiWork.Add(() =>
+        {
+            try
+            {
+                using T form = create();
+                form.Shown += async (_, _) =>
+                {
+                    try { await script(form); }
+                    catch (Exception exception) { failure = exception; }
+                    form.Close();
+                };
+                Application.Run(form);
+            }
+            catch (Exception exception)
+            {
+                failure ??= exception;
+            }
+            closed.Set();
+        });
+        Assert.True(closed.Wait(TimeSpan.FromSeconds(60)), "the window did not close");
+        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    public static void Run(Func<Security.MainForm, Task> script) => Run(() => new Security.MainForm(), script);
+
+    public static async Task Until(Func<bool> condition, int seconds = 15)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
+            await Task.Delay(50);
+        }
+    }
+
+    public static void Raise(Control control, string method, EventArgs e) =>
+        typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);
+
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    public static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
+
+    public static Button ButtonOf(Control parent, string text) => Descendants(parent).OfType<Button>().Single(button => button.Text == text);
+
+    /// <summary>The loudest sample the speaker WAV holds past the given byte offset.</summary>
+    public int LoudestSince(long offset)
+    {
+        using FileStream file = new(SpeakerFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite);
+        byte[] data = new byte[Math.Max(0, file.Length - Math.Max(offset, 44))];
+        file.Position = Math.Max(offset, 44);
+        int read = file.Read(data, 0, data.Length);
+        int loudest = 0;
+        for (int i = 0; i + 1 < read; i += 2) loudest = Math.Max(loudest, Math.Abs((int)BitConverter.ToInt16(data, i)));
+        return loudest;
+    }
+
+    public long SpeakerLength => File.Exists(SpeakerFile) ? new FileInfo(SpeakerFile).Length : 0;
+
+    public void Dispose() => listener.Close();
+
+    private async Task ServeAsync()
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext context = await listener.GetContextAsync();
+            byte[] body = context.Request.Url!.AbsolutePath == "/logo.png" ? Logo : Encoding.UTF8.GetBytes(Reply);
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }
+    }
+}

@@ -1190,6 +1190,9 @@ internal sealed partial class MainForm : Form
 
     private void AttachMap(DispatchMapControl map)
     {
+        // Mono's undocking restores the bounds from before the map window's Fill without moving
+        // the control there, so the card would stay at the origin; the Fill origin is kept instead.
+        map.Location = Point.Empty;
         map.Dock = DockStyle.None;
         map.SetPanelCollapsed(false);
         if (mapSize is Size size)

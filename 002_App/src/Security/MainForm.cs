@@ -1142,9 +1142,10 @@ internal sealed partial class MainForm : Form
             updateHttp.Dispose();
             buttonToolTip.Dispose();
             logo.Image?.Dispose();
-            // Mono ignores Close on a disabled form, so the form is enabled again for the last Close.
+            // Mono ignores Close on a disabled form, so the form is enabled again for the last Close,
+            // and ignores one made inside the first Close, so it is posted when nothing was awaited.
             Enabled = true;
-            Close();
+            BeginInvoke(new Action(Close));
         }
     }
 

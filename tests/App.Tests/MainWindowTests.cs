@@ -9,44 +9,20 @@ public class MainWindowTests
     [Fact]
     public void MainWindowShowsSideBarServerListAndPttButton()
     {
-        // The window keeps its files in the user's data folder and asks a provisioning server for
-        // its channels: a fresh folder, and a port on this machine where nothing answers.
-        string home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Environment.SetEnvironmentVariable("ROIP_PROVISIONING_URL", "http://127.0.0.1:9");
+        // The window keeps its files in a fresh folder and asks the test's server for its channels.
+        Ui.Workspace(new());
         bool[] shown = [];
-        Exception? failure = null;
-        Thread thread = new(() =>
+        Ui.Run(() => new Security.MainForm(), form =>
         {
-            try
-            {
-                WinFormsSetup.ApplyVisualDefaults();
-                using Security.MainForm form = new();
-                form.Shown += (_, _) =>
-                {
-                    Control sideBar = form.Controls.OfType<Panel>().Single(panel => panel.Dock == DockStyle.Left);
-                    shown =
-                    [
-                        sideBar.Visible,
-                        Descendants(sideBar).OfType<ListBox>().Single().Visible,
-                        Descendants(form).OfType<Button>().Single(button => button.Text == Localization.StringTable.LoadString38()).Visible,
-                    ];
-                    form.Close();
-                };
-                Application.Run(form);
-            }
-            catch (Exception exception)
-            {
-                failure = exception;
-            }
+            Control sideBar = form.Controls.OfType<Panel>().Single(panel => panel.Dock == DockStyle.Left);
+            shown =
+            [
+                sideBar.Visible,
+                Ui.Find<ListBox>(sideBar).Single().Visible,
+                Ui.Button(form, Localization.StringTable.LoadString38()).Visible,
+            ];
+            return Task.CompletedTask;
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(60)));
-        Assert.Null(failure);
         Assert.Equal([true, true, true], shown);
     }
-
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -12,12 +13,16 @@ namespace App.Tests;
 
 /// <summary>
 /// Runs windows as Program does, on their own UI thread, with a fresh data folder, the speaker
-/// WAV in a temporary file, and a provisioning reply (with the logo it names) served on this machine.
+/// WAV in a temporary file, and a provisioning reply (with the logo it names) served on this machine,
+/// where a test's Answer also serves the dispatch map and the tiles.
 /// </summary>
 internal sealed class MainWindowHost : IDisposable
 {
     private static readonly byte[] Logo = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-    private readonly HttpListener listener = new();
+    private static readonly HttpListener Listener = new();
+    // The map client and the tile cache read their addresses once, so one server serves every test.
+    public static readonly string Url = "http://127.0.0.1:" + FreePort();
+    private static MainWindowHost? current;
 
     // Mono runs the windows of a process on one thread: every window gets it in turn.
     private static readonly BlockingCollection<Action> UiWork = new();
@@ -25,6 +30,12 @@ internal sealed class MainWindowHost : IDisposable
     static MainWindowHost()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
+        Listener.Prefixes.Add(Url + "/");
+        Listener.Start();
+        _ = Task.Run(ServeAsync);
+        Environment.SetEnvironmentVariable("ROIP_PROVISIONING_URL", Url);
+        Environment.SetEnvironmentVariable("ROIP_DISPATCH_URL", Url);
+        Environment.SetEnvironmentVariable("ROIP_TILE_URL", Url + "/tiles/{z}/{x}/{y}.png");
         Thread thread = new(() =>
         {
             WinFormsSetup.ApplyVisualDefaults();
@@ -36,19 +47,16 @@ internal sealed class MainWindowHost : IDisposable
 
     public MainWindowHost()
     {
-        Url = "http://127.0.0.1:" + FreePort();
-        listener.Prefixes.Add(Url + "/");
-        listener.Start();
-        _ = Task.Run(ServeAsync);
-        Environment.SetEnvironmentVariable("ROIP_PROVISIONING_URL", Url);
+        current = this;
         Environment.SetEnvironmentVariable("ROIP_AUDIO_OUT", SpeakerFile);
         if (Directory.Exists(StorageHelper.HistoryFolder)) Directory.Delete(StorageHelper.HistoryFolder, true);
         Directory.CreateDirectory(StorageHelper.HistoryFolder);
     }
 
-    public string Url { get; }
     public string SpeakerFile { get; } = Temp() + ".wav";
     public string Reply { get; set; } = "";
+    /// <summary>Answers the requests other than provisioning and the logo.</summary>
+    public Func<HttpListenerRequest, (int Status, byte[] Body)> Answer { get; set; } = _ => (404, []);
 
     public static string Temp() => Path.Combine(Path.GetTempPath(), "roip-app-" + Guid.NewGuid().ToString("N"));
 
@@ -117,6 +125,41 @@ internal sealed class MainWindowHost : IDisposable
 
     public static Button ButtonOf(Control parent, string text) => Descendants(parent).OfType<Button>().Single(button => button.Text == text);
 
+    /// <summary>Presses a button that opens a URL prompt, types each text into it, notes whether OK
+    /// takes it, and presses OK after the last.</summary>
+    public static List<bool> Prompt(Button opener, params string[] texts)
+    {
+        List<bool> accepted = [];
+        using System.Windows.Forms.Timer timer = new() { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal) is not { AcceptButton: Button ok } dialog) return;
+            timer.Stop();
+            foreach (string text in texts)
+            {
+                Descendants(dialog).OfType<TextBox>().Single().Text = text;
+                accepted.Add(ok.Enabled);
+            }
+            ok.PerformClick();
+        };
+        timer.Start();
+        opener.PerformClick();
+        return accepted;
+    }
+
+    /// <summary>Drags with the real mouse (xdotool), from a point of the control, by the offset.</summary>
+    public static async Task Drag(Control handle, Point from, Size by)
+    {
+        Point start = handle.PointToScreen(from);
+        foreach (string step in new[] { $"mousemove {start.X} {start.Y} mousedown 1", $"mousemove {start.X + by.Width / 2} {start.Y + by.Height / 2}",
+            $"mousemove {start.X + by.Width} {start.Y + by.Height}", "mouseup 1" })
+        {
+            using Process xdotool = Process.Start("xdotool", step);
+            while (!xdotool.HasExited) await Task.Delay(20);
+            await Task.Delay(150);
+        }
+    }
+
     /// <summary>The loudest sample the speaker WAV holds past the given byte offset.</summary>
     public int LoudestSince(long offset)
     {
@@ -131,14 +174,19 @@ internal sealed class MainWindowHost : IDisposable
 
     public long SpeakerLength => File.Exists(SpeakerFile) ? new FileInfo(SpeakerFile).Length : 0;
 
-    public void Dispose() => listener.Close();
+    public void Dispose() => current = null;
 
-    private async Task ServeAsync()
+    private static async Task ServeAsync()
     {
-        while (listener.IsListening)
+        while (true)
         {
-            HttpListenerContext context = await listener.GetContextAsync();
-            byte[] body = context.Request.Url!.AbsolutePath == "/logo.png" ? Logo : Encoding.UTF8.GetBytes(Reply);
+            HttpListenerContext context = await Listener.GetContextAsync();
+            string path = context.Request.Url!.AbsolutePath;
+            (int status, byte[] body) = current is not { } host ? (404, [])
+                : path == "/logo.png" ? (200, Logo)
+                : path == "/api/provisioning" ? (200, Encoding.UTF8.GetBytes(host.Reply))
+                : host.Answer(context.Request);
+            context.Response.StatusCode = status;
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }

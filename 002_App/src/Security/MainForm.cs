@@ -1143,9 +1143,10 @@ internal sealed partial class MainForm : Form
             buttonToolTip.Dispose();
             // Taken off the picture box before it is disposed, as a last paint would still draw it.
             using (logo.Image) logo.Image = null;
-            // Mono ignores Close on a disabled form, so the form is enabled again for the last Close.
+            // Mono ignores Close on a disabled form, so the form is enabled again for the last Close,
+            // and ignores one made inside the first Close, so it is posted when nothing was awaited.
             Enabled = true;
-            Close();
+            BeginInvoke(new Action(Close));
         }
     }
 
@@ -1191,6 +1192,9 @@ internal sealed partial class MainForm : Form
 
     private void AttachMap(DispatchMapControl map)
     {
+        // Mono's undocking restores the bounds from before the map window's Fill without moving
+        // the control there, so the card would stay at the origin; the Fill origin is kept instead.
+        map.Location = Point.Empty;
         map.Dock = DockStyle.None;
         map.SetPanelCollapsed(false);
         if (mapSize is Size size)

@@ -35,6 +35,7 @@ internal sealed class MainWindowHost : IDisposable
         _ = Task.Run(ServeAsync);
         Environment.SetEnvironmentVariable("ROIP_PROVISIONING_URL", Url);
         Environment.SetEnvironmentVariable("ROIP_DISPATCH_URL", Url);
+        Environment.SetEnvironmentVariable("ROIP_UPDATE_URL", Url);
         Environment.SetEnvironmentVariable("ROIP_TILE_URL", Url + "/tiles/{z}/{x}/{y}.png");
         Thread thread = new(() =>
         {

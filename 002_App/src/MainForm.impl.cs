@@ -324,9 +324,10 @@ partial class MainForm
         // The reply is capped at 2 MB.
         byte[] bytes = await StorageHelper.DownloadBytesAsync(this.httpClient, address,
             2 * 1024 * 1024, this.lifetime.Token).ConfigureAwait(false);
-        Provisioning provisioning = Provisioning.Parse(Encoding.UTF8.GetString(bytes), this.machineId) with { Revision = request };
+        string reply = Encoding.UTF8.GetString(bytes);
+        Provisioning provisioning = Provisioning.Parse(reply, this.machineId) with { Revision = request };
         // Kept for the refresh that applies it, which stores it for the next start.
-        this.provisioningReply = Encoding.UTF8.GetString(bytes);
+        this.provisioningReply = reply;
         return provisioning;
     }
 

@@ -882,12 +882,13 @@ internal sealed partial class MainForm : Form
         Uri uri = ProvisioningContract.BuildUri(provisioningUrl, StringTable.LoadString236());
         // The response is limited to 2 MiB (2,097,152 bytes).
         byte[] bytes = await StorageHelper.DownloadBytesAsync(http, uri, 2097152, lifetime.Token).ConfigureAwait(false);
-        Provisioning invitation = Provisioning.Parse(Encoding.UTF8.GetString(bytes), provisioningUrl) with
+        string reply = Encoding.UTF8.GetString(bytes);
+        Provisioning invitation = Provisioning.Parse(reply, provisioningUrl) with
         {
             Revision = request,
         };
         // Kept for the refresh that applies it, which stores it for the next start.
-        provisioningReply = Encoding.UTF8.GetString(bytes);
+        provisioningReply = reply;
         return invitation;
     }
 

@@ -39,15 +39,6 @@ namespace Roip
             }
         }
 
-        extension(ArgumentException)
-        {
-            public static void ThrowIfNullOrWhiteSpace(string? argument, string? paramName = null)
-            {
-                if (argument is null) throw new ArgumentNullException(paramName);
-                if (string.IsNullOrWhiteSpace(argument)) throw new ArgumentException("The value cannot be empty or white space.", paramName);
-            }
-        }
-
         extension(double)
         {
             public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);

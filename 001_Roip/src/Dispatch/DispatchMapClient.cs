@@ -4,8 +4,8 @@ using System.Text;
 namespace Roip.Dispatch;
 
 public sealed class DispatchMapClient {
-    private static readonly Uri ConfigUri = new(new Uri(Environment.GetEnvironmentVariable("ROIP_DISPATCH_URL") ?? "http://203.0.113.10:8080"), "v1/dispatch/config");
     private static readonly Uri BaseUri = new(Environment.GetEnvironmentVariable("ROIP_DISPATCH_URL") ?? "http://203.0.113.10:8080");
+    private static readonly Uri ConfigUri = new(BaseUri, "v1/dispatch/config");
     private const long MaxEncryptedBytes = 4 * 1024 * 1024;
     private readonly HttpClient http;
 

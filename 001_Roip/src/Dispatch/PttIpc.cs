@@ -1,6 +1,6 @@
 namespace Roip.Dispatch;
 
-public sealed record PttPress(string? ChannelKey = null);
+public sealed record PttPress(string? ChannelKey);
 
 /// <summary>Makes one hotkey press an indivisible gesture; release never changes channels.</summary>
 public sealed class PttScopeGesture

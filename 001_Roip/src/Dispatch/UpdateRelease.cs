@@ -18,7 +18,7 @@ public sealed record UpdateRelease(
     /// <summary>Release feed.</summary>
     public static readonly Uri Feed = new(new Uri(Environment.GetEnvironmentVariable("ROIP_UPDATE_URL") ?? "https://update.github.com/"), "Telrotro/ROIP-Dispatch/release/android-arm64.json");
     /// <summary>Only installer document reachable from the feed.</summary>
-    public static readonly Uri Installer = new(new Uri(Environment.GetEnvironmentVariable("ROIP_UPDATE_URL") ?? "https://update.github.com/"), "Telrotro/ROIP-Dispatch/release/android-arm64.apk");
+    public static readonly Uri Installer = new(Feed, "android-arm64.apk");
     public const long MaximumSize = 512L * 1024 * 1024;
     internal const int MaximumPublicJsonBytes = 16384;
 

@@ -80,7 +80,11 @@ internal sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private long appliedRevision;
     private Provisioning? latestProvisioning;
-    private string? provisioningReply;
+    /// <summary>
+    /// The reply each downloaded provisioning was parsed from, kept for the refresh that applies
+    /// it, which stores it for the next start.
+    /// </summary>
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<Provisioning, string> provisioningReplies = new();
     private DateTime nextPlaybackCheck = DateTime.MinValue;
     private DateTime nextRefresh = DateTime.MinValue;
     private string voiceStatus = StringTable.GetText19();

@@ -265,7 +265,7 @@ partial class MainForm
             Provisioning provisioning = await this.GetProvisioningTask();
             if (this.closing) return;
             await this.ApplyProvisioningAsync(provisioning);
-            StorageHelper.SaveSecret(this.provisioningReply!);
+            if (this.provisioningReplies.TryGetValue(provisioning, out string? reply)) StorageHelper.SaveSecret(reply);
             this.LoadLogo(await this.logoCache.ResolveAsync(provisioning.LogoUrl, this.DownloadAsync, IsValidLogo, this.lifetime.Token));
             this.refreshMessage = StringTable.GetText19();
         }
@@ -326,8 +326,7 @@ partial class MainForm
             2 * 1024 * 1024, this.lifetime.Token).ConfigureAwait(false);
         string reply = Encoding.UTF8.GetString(bytes);
         Provisioning provisioning = Provisioning.Parse(reply, this.machineId) with { Revision = request };
-        // Kept for the refresh that applies it, which stores it for the next start.
-        this.provisioningReply = reply;
+        this.provisioningReplies.Add(provisioning, reply);
         return provisioning;
     }
 

@@ -37,7 +37,7 @@ internal sealed class UpdateDownloadForm : Form
         try
         {
             string workspace = UpdateInstaller.CreateStagingDirectory();
-            Progress<int> progress = new(percent => progressBar.Value = Math.Min(percent, 100));
+            Progress<int> progress = new(percent => progressBar.Value = percent);
             await client.DownloadAsync(release, Path.Combine(workspace, StringTable.GetText122()), progress, cancellation.Token);
             Handoff = await UpdateInstaller.RunUpdateAsync(workspace, release, cancellation.Token);
             DialogResult = DialogResult.OK;

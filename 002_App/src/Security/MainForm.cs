@@ -76,7 +76,11 @@ internal sealed partial class MainForm : Form
     private long provisioningRequestCount;
     private long provisioningRevision;
     private Provisioning? currentProvisioning;
-    private string? provisioningReply;
+    /// <summary>
+    /// The reply each downloaded provisioning was parsed from, kept for the refresh that applies
+    /// it, which stores it for the next start.
+    /// </summary>
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<Provisioning, string> provisioningReplies = new();
     private DateTime nextAudioDevicePoll = DateTime.MinValue;
     private DateTime nextConfigurationCheckUtc = DateTime.MinValue;
     private string footerStatus = StringTable.LoadString19();
@@ -805,7 +809,7 @@ internal sealed partial class MainForm : Form
             Provisioning provisioning = await StartProvisioningRequest();
             if (exiting) return;
             await ApplyProvisioningAsync(provisioning);
-            StorageHelper.SaveSecret(provisioningReply!);
+            if (provisioningReplies.TryGetValue(provisioning, out string? reply)) StorageHelper.SaveSecret(reply);
             LoadLogo(await logoCache.ResolveAsync(provisioning.LogoUrl, DownloadLogoAsync, IsUsableLogo, lifetime.Token));
             configurationStatus = StringTable.LoadString19();
         }
@@ -887,8 +891,7 @@ internal sealed partial class MainForm : Form
         {
             Revision = request,
         };
-        // Kept for the refresh that applies it, which stores it for the next start.
-        provisioningReply = reply;
+        provisioningReplies.Add(invitation, reply);
         return invitation;
     }
 

@@ -12,7 +12,6 @@ internal sealed class WebPreviewControl : UserControl
     private Action? forwardRequested;
     private Action? backRequested;
     private Action<Size>? resizeRequested;
-    private Action? sizeChanged;
 
     public WebPreviewControl(Uri source)
     {
@@ -53,7 +52,6 @@ internal sealed class WebPreviewControl : UserControl
         Controls.Add(browser);
         Controls.Add(footer);
         Controls.Add(header);
-        SizeChanged += (_, _) => sizeChanged?.Invoke();
     }
 
     /// <summary>The header's title, by which the card is dragged.</summary>
@@ -65,7 +63,7 @@ internal sealed class WebPreviewControl : UserControl
 
     public void AddResizeRequested(Action<Size> handler) => resizeRequested += handler;
 
-    public void AddSizeChanged(Action handler) => sizeChanged += handler;
+    public void AddSizeChanged(Action handler) => SizeChanged += (_, _) => handler();
 
     public void SetSource(Uri uri)
     {

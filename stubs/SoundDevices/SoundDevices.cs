@@ -23,7 +23,7 @@ public static class WaveIn
     public static WaveInCapabilities GetCapabilities(int device) => new("ROIP_AUDIO_IN");
 }
 
-/// <summary>Runs a loop on its own thread, one step every 20 ms of real time.</summary>
+/// <summary>Runs a loop on its own thread, its steps paced to real time by the bytes they handle.</summary>
 public abstract class PacedDevice : IDisposable
 {
     private Thread? thread;

@@ -6,6 +6,7 @@ using Localization;
 using Roip.Dispatch;
 using Xunit;
 using static App.Tests.MainWindowHost;
+using static VoiceServer;
 
 namespace App.Tests;
 
@@ -78,7 +79,7 @@ public class CardTests : IDisposable
                 _ => (404, []),
             };
         };
-        string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string directory = Temp();
         using TileCache cache = new(directory);
         for (int i = 0; i < 2; i++)
             using (Bitmap? tile = await cache.LoadAsync(new TileKey(3, 1, 2), default))
@@ -94,7 +95,7 @@ public class CardTests : IDisposable
     [Fact]
     public void TokenStoreKeepsItsKeyAndReplacesACorruptOne()
     {
-        string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string directory = Temp();
         ProtectedTokenStore store = new(directory);
         string token = store.GetOrCreateToken();
         Assert.Equal(token, new ProtectedTokenStore(directory).GetOrCreateToken());
@@ -149,7 +150,7 @@ public class CardTests : IDisposable
             ChannelSidebarCollapsed = true,
             WebCards = [new() { Url = "http://127.0.0.1:1/a", WorkspaceX = 50, WorkspaceY = 40, Width = 400, Height = 250 }, new() { Url = "ftp://127.0.0.1/" }],
         });
-        Run(() => new Security.MainForm(), form =>
+        Run(form =>
         {
             SnapCardPanel host = Descendants(form).OfType<SnapCardPanel>().Single();
             WebPreviewControl restored = Descendants(host).OfType<WebPreviewControl>().Single();
@@ -178,7 +179,7 @@ public class CardTests : IDisposable
     {
         window.Answer = _ => (401, []);
         new WorkspaceStore(StorageHelper.HistoryFolder).Save(new Workspace { MapFilter = "Fixed" });
-        Run(() => new Security.MainForm(), async form =>
+        Run(async form =>
         {
             SnapCardPanel host = Descendants(form).OfType<SnapCardPanel>().Single();
             ButtonOf(form, StringTable.LoadString45()).PerformClick();

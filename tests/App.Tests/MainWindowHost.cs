@@ -2,12 +2,12 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
+using static VoiceServer;
 
 namespace App.Tests;
 
@@ -61,15 +61,6 @@ internal sealed class MainWindowHost : IDisposable
 
     public static string Temp() => Path.Combine(Path.GetTempPath(), "roip-app-" + Guid.NewGuid().ToString("N"));
 
-    public static int FreePort()
-    {
-        TcpListener probe = new(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     /// <summary>A reply naming channels (id, name, port) on this machine, each with its own login.</summary>
     public string Provisioning(bool linked, params (string Id, string Name, int Port)[] channels) =>
         $"{{\"linked\": {(linked ? "true" : "false")}, \"logo_url\": \"{Url}/logo.png\", \"channels\": [" + string.Join(",", channels.Select(channel =>
@@ -104,16 +95,6 @@ internal sealed class MainWindowHost : IDisposable
     }
 
     public static void Run(Func<Security.MainForm, Task> script) => Run(() => new Security.MainForm(), script);
-
-    public static async Task Until(Func<bool> condition, int seconds = 15)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
-            await Task.Delay(50);
-        }
-    }
 
     public static void Raise(Control control, string method, EventArgs e) =>
         typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);

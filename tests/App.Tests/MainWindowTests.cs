@@ -1,13 +1,12 @@
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Windows.Forms;
-using Concentus;
-using Concentus.Enums;
 using Localization;
 using NAudio.Wave;
 using Roip.Dispatch;
 using Xunit;
 using static App.Tests.MainWindowHost;
+using static VoiceServer;
 
 namespace App.Tests;
 
@@ -297,10 +296,7 @@ public class MainWindowTests(VoiceServer voice) : IClassFixture<VoiceServer>, ID
 
         public async Task Talk()
         {
-            IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
-            short[] pcm = Enumerable.Range(0, 960).Select(i => (short)(8000 * Math.Sin(i * 0.1))).ToArray();
-            byte[] opus = new byte[1000];
-            byte[] frame = opus.AsSpan(0, encoder.Encode(pcm, 960, opus, opus.Length)).ToArray();
+            byte[] frame = VoiceServer.OpusFrame();
             for (int i = 0; i < 10; i++)
             {
                 session.TrySend(frame, session.Generation, i == 9);

@@ -73,20 +73,14 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task TheUpdaterAnswersTheHandOverAndStandsDownWhenTheProgramGivesUp()
-    {
-        UpdateInstaller handoff = await UpdateInstaller.RunUpdateAsync(folder, Installer(), default);
-        Assert.True(File.Exists(Path.Combine(folder, StringTable.GetText124())));
-        handoff.WriteCompletionMarker();
-        Assert.True(Exited(folder));
-    }
-
-    [Fact]
     public async Task TheUpdaterWaitsForTheProgramRunsTheInstallerAndStartsTheProgramAgain()
     {
         UpdateRelease release = Installer();
-        // The staging copy is made as the program makes it; that updater stands down at once.
-        (await UpdateInstaller.RunUpdateAsync(folder, release, default)).WriteCompletionMarker();
+        // The staging copy is made as the program makes it; its updater answers the hand-over, and
+        // stands down when the program gives up.
+        UpdateInstaller handoff = await UpdateInstaller.RunUpdateAsync(folder, release, default);
+        Assert.True(File.Exists(Path.Combine(folder, StringTable.GetText124())));
+        handoff.WriteCompletionMarker();
         Assert.True(Exited(folder));
         File.Delete(Path.Combine(folder, StringTable.GetText110()));
         File.Delete(Path.Combine(folder, StringTable.GetText124()));

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using Concentus;
-using Concentus.Enums;
 using Roip.Dispatch;
 using Xunit;
+using static VoiceServer;
 
 public class ChannelSessionTests(VoiceServer voice) : IClassFixture<VoiceServer>
 {
@@ -12,16 +10,6 @@ public class ChannelSessionTests(VoiceServer voice) : IClassFixture<VoiceServer>
         ConnectTimeout = TimeSpan.FromSeconds(5), SyncTimeout = TimeSpan.FromSeconds(5), PingInterval = TimeSpan.FromSeconds(1),
         PasswordRetryUnit = TimeSpan.FromMilliseconds(50), RetryMinimum = TimeSpan.FromMilliseconds(100), RetryMaximum = TimeSpan.FromSeconds(1),
     };
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), "timed out");
-            await Task.Delay(20);
-        }
-    }
 
     [Fact]
     public async Task ConnectsBecomesReadyAndStopsOnDispose()
@@ -54,10 +42,7 @@ public class ChannelSessionTests(VoiceServer voice) : IClassFixture<VoiceServer>
         await Until(() => !errors.IsEmpty);
         Assert.True(bob.Ready);
 
-        var encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
-        var pcm = Enumerable.Range(0, 960).Select(i => (short)(8000 * Math.Sin(i * 0.1))).ToArray();
-        var opus = new byte[1000];
-        var frame = opus.AsSpan(0, encoder.Encode(pcm, 960, opus, opus.Length)).ToArray();
+        var frame = VoiceServer.OpusFrame();
         Assert.True(alice.TrySend(frame, alice.Generation));
         await Until(() => heard.Count == 1);
         Assert.True(alice.TrySend(frame, alice.Generation, end: true));

@@ -18,15 +18,12 @@ public class UpdateTests
         Assert.Equal("", UpdateRelease.Parse(Feed()).Notes);
     }
 
-    [Theory]
-    [InlineData("{\"version\":\"1.0.0\"}")]
-    [InlineData("[]")]
-    [InlineData("{")]
-    public void ParseRejectsMalformedFeeds(string text) => Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse(text));
-
     [Fact]
-    public void ParseRejectsBadFields()
+    public void ParseRejectsMalformedFeedsAndBadFields()
     {
+        Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse("{\"version\":\"1.0.0\"}"));
+        Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse("[]"));
+        Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse("{"));
         Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse(Feed("1.2")));
         Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse(Feed("1.2.70000")));
         Assert.Throws<InvalidDataException>(() => UpdateRelease.Parse(Feed(extra: ",\"version\":\"9.9.9\"")));

@@ -49,6 +49,7 @@ public class UpdateTests
         var plan = new UpdateInstallPlan(10, 5, target, "1.2.3", Sha, 100);
         plan.Validate();
         Assert.Contains($"/DIR={target}", plan.InstallerArguments("log.txt"));
+        Assert.Contains("/UPDATERPID=10", plan.InstallerArguments("log.txt"));
         Assert.Throws<InvalidDataException>(() => (plan with { TargetDirectory = "relative" }).Validate());
         Assert.Throws<InvalidDataException>(() => (plan with { TargetDirectory = target + "\"" }).Validate());
         Assert.Throws<InvalidDataException>(() => (plan with { ParentId = 0 }).Validate());

@@ -10,7 +10,7 @@ public sealed record UpdateInstallPlan(int ParentId, long ParentStartedUtcTicks,
     public string[] InstallerArguments(string logPath) =>
     [
         "/SP-", "/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART", "/CLOSEAPPLICATIONS", "/RESTARTAPPLICATIONS",
-        "/UPDATERPID", $"/DIR={TargetDirectory}", $"/LOG={logPath}"
+        $"/UPDATERPID={ParentId}", $"/DIR={TargetDirectory}", $"/LOG={logPath}"
     ];
 
     /// <summary>Validates the parent process, the target directory and the release fields.</summary>

@@ -65,7 +65,7 @@ public sealed partial class ChannelSession
     /// Reads server frames until cancelled: synchronisation, pongs, rejection, denials, the users
     /// (names, channel, moderation and recording flags) and the other users' voice.
     /// </summary>
-    private async Task WriteAsync(Stream stream, ChannelWriter<Outgoing> writer, Heartbeat heartbeat, Action onSynchronized, CancellationToken stop)
+    private async Task ReadAsync(Stream stream, ChannelWriter<Outgoing> writer, Heartbeat heartbeat, Action onSynchronized, CancellationToken stop)
     {
         uint? self = null;
         var users = new Dictionary<uint, UserMessage>();

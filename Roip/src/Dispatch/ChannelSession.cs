@@ -54,7 +54,7 @@ public sealed partial class ChannelSession : ITransmitChannel, IAsyncDisposable
     public void Start() { lock (gate) runTask ??= Task.Run(RunAsync); }
     private void SetStatus(string value) { status = value; Changed?.Invoke(value); }
     /// <summary>Queues one stored Opus payload. Non-blocking and returns false when unavailable or full.</summary>
-    public bool TrySend(byte[] opus, long epoch, bool end = false) { lock (gate) { if (!ready || Generation != epoch || outgoing is null) return false; var burst = nextBurst; if (end) { Interlocked.Exchange(ref pendingBurst, burst); nextBurst++; } var accepted = outgoing.Writer.TryWrite(new((ushort)PacketType.Voice, opus, epoch, Stopwatch.GetTimestamp(), true, end, burst)); if (end && !accepted) transmitCts?.Cancel(); return accepted; } }
+    public bool TrySend(byte[] opus, long generation, bool end = false) { lock (gate) { if (!ready || Generation != generation || outgoing is null) return false; var burst = nextBurst; if (end) { Interlocked.Exchange(ref pendingBurst, burst); nextBurst++; } var accepted = outgoing.Writer.TryWrite(new((ushort)PacketType.Voice, opus, generation, Stopwatch.GetTimestamp(), true, end, burst)); if (end && !accepted) transmitCts?.Cancel(); return accepted; } }
     /// <summary>Publishes this user's authoritative local recording state. Safe while disconnected.</summary>
     public void SetRecording(bool value) { lock (gate) { var writer = outgoing; if (writer is null) return; writer.Writer.TryWrite(new((ushort)PacketType.User, Wire.Serialize(new UserMessage { Recording = value }), Generation, 0, false, false, 0)); } }
 
@@ -103,15 +103,15 @@ public sealed partial class ChannelSession : ITransmitChannel, IAsyncDisposable
             var generation = Interlocked.Increment(ref generationValue);
             // These fields are swapped under gate so TrySend never pairs the new queue with burst
             // counters from the old one. The incremented generation makes frames stamped with an
-            // earlier epoch get rejected.
+            // earlier generation get rejected.
             lock (gate) { outgoing = channel; transmitCts = localStop; nextBurst = 0; pendingBurst = -1; }
             // Moderation and recording flags start cleared for each new connection.
             moderated = recording = false;
             var heartbeat = new Heartbeat();
-            var reader = ReadAsync(tls, channel.Reader, generation, localStop.Token);
+            var writer = WriteAsync(tls, channel.Reader, generation, localStop.Token);
             // This callback removes the fail-fast deadline set from the recovery budget, because
             // an infinite CancelAfter disarms it. It also resets the budget.
-            var writer = WriteAsync(tls, channel.Writer, heartbeat, () => { localStop.CancelAfter(Timeout.InfiniteTimeSpan); passwordRecovery.Reset(); }, localStop.Token);
+            var reader = ReadAsync(tls, channel.Writer, heartbeat, () => { localStop.CancelAfter(Timeout.InfiniteTimeSpan); passwordRecovery.Reset(); }, localStop.Token);
             var ping = PingAsync(channel.Writer, heartbeat, localStop.Token);
             Exception? failure = null;
             try
@@ -143,10 +143,10 @@ public sealed partial class ChannelSession : ITransmitChannel, IAsyncDisposable
     }
 
     /// <summary>Drains queued packets to the stream in order, dropping stale or superseded voice frames.</summary>
-    private async Task ReadAsync(Stream stream, ChannelReader<Outgoing> writer, long generation, CancellationToken stop)
+    private async Task WriteAsync(Stream stream, ChannelReader<Outgoing> queue, long generation, CancellationToken stop)
     {
         ulong expectedSequence = 0;
-        await foreach (var packet in writer.ReadAllAsync(stop))
+        await foreach (var packet in queue.ReadAllAsync(stop))
         {
             // Packets queued under an earlier generation are skipped, not written to the new
             // stream.

@@ -11,7 +11,7 @@ using Roip.Clients;
 public sealed class VersionMessage
 {
     [ProtoMember(1)]
-    public uint Version { get; set; } = 0x10204u;
+    public uint Version { get; set; } = ClientIdentity.ProtocolVersion;
 
     [ProtoMember(2)]
     public string Release { get; set; } = ClientIdentity.Release;

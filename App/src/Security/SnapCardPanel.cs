@@ -33,53 +33,53 @@ internal sealed class SnapCardPanel : Panel{
 
 	public void RemoveLayoutChanged(Action handler)=>layoutChanged-=handler;
 
-	public void AddCard(Control Control,Control Handle,int? X = null,int? Y = null,Action<Point>? positionChanged = null){
-		var pt = X is{} x && Y is{} y && IsPlacementValid(Control,new Rectangle(x,y,Control.Width,Control.Height))
-			? new Point(x,y)
-			: Open(Control.Size);
-		var c = new CardEntry(Control,Handle,pt,positionChanged);
+	public void AddCard(Control control,Control handle,int? x = null,int? y = null,Action<Point>? positionChanged = null){
+		var pt = x is{} left && y is{} top && IsPlacementValid(control,new Rectangle(left,top,control.Width,control.Height))
+			? new Point(left,top)
+			: FindOpenPosition(control.Size);
+		var c = new CardEntry(control,handle,pt,positionChanged);
 
-		cards.Add(Control,c);
-		Control.Dock = DockStyle.None;
-		Control.Anchor = AnchorStyles.Left | AnchorStyles.Top;
-		Control.SizeChanged += UpdateScrollSize;
-		Handle.Cursor = Cursors.SizeAll;
-		Handle.MouseDown += MouseDown;
-		Handle.MouseMove += MouseMove;
-		Handle.MouseUp += MouseUp;
-		Handle.MouseCaptureChanged += Capture;
+		cards.Add(control,c);
+		control.Dock = DockStyle.None;
+		control.Anchor = AnchorStyles.Left | AnchorStyles.Top;
+		control.SizeChanged += UpdateScrollSize;
+		handle.Cursor = Cursors.SizeAll;
+		handle.MouseDown += OnHandleMouseDown;
+		handle.MouseMove += OnHandleMouseMove;
+		handle.MouseUp += OnHandleMouseUp;
+		handle.MouseCaptureChanged += OnHandleCaptureChanged;
 
 		SuspendLayout();
 		try{
 			Place(c,pt);
-			Controls.Add(Control);
+			Controls.Add(control);
 			UpdateScrollSize();
 		}finally{
 			ResumeLayout();
 		}
 	}
 
-	public void RemoveCard(Control Control){
-		if(!cards.Remove(Control,out var c))
+	public void RemoveCard(Control control){
+		if(!cards.Remove(control,out var c))
 			return;
 		// A card removed mid-drag is put back first so its handle no longer holds the mouse
 		// capture.
 		if(ReferenceEquals(activeDrag?.Card,c))
 			Drop(false);
 
-		c.Handle.MouseDown -= MouseDown;
-		c.Handle.MouseMove -= MouseMove;
-		c.Handle.MouseUp -= MouseUp;
-		c.Handle.MouseCaptureChanged -= Capture;
+		c.Handle.MouseDown -= OnHandleMouseDown;
+		c.Handle.MouseMove -= OnHandleMouseMove;
+		c.Handle.MouseUp -= OnHandleMouseUp;
+		c.Handle.MouseCaptureChanged -= OnHandleCaptureChanged;
 		c.Handle.Cursor = c.PreviousCursor;
-		Control.SizeChanged -= UpdateScrollSize;
-		Controls.Remove(Control);
+		control.SizeChanged -= UpdateScrollSize;
+		Controls.Remove(control);
 		UpdateScrollSize();
 	}
 
-	public Point GetCardPosition(Control Control)=>cards[Control].Position;
+	public Point GetCardPosition(Control control)=>cards[control].Position;
 
-	public bool IsPlacementValid(Control Control,Rectangle bounds)=>bounds.Left >= EdgeMargin&& bounds.Top >= EdgeMargin&& bounds.Left+(long)bounds.Width <= MaxExtent&& bounds.Top+(long)bounds.Height <= MaxExtent&& cards.Values.All(c=>ReferenceEquals(c.Control,Control) || !c.Bounds.IntersectsWith(bounds));
+	public bool IsPlacementValid(Control control,Rectangle bounds)=>bounds.Left >= EdgeMargin&& bounds.Top >= EdgeMargin&& bounds.Left+(long)bounds.Width <= MaxExtent&& bounds.Top+(long)bounds.Height <= MaxExtent&& cards.Values.All(c=>ReferenceEquals(c.Control,control) || !c.Bounds.IntersectsWith(bounds));
 
 	public void UpdateScrollSize(){
 		if(cards.Count == 0){
@@ -100,7 +100,7 @@ internal sealed class SnapCardPanel : Panel{
 	/// where the card would pass the client width, but the first column is always tried because
 	/// width is at least margin plus card width.
 	/// </summary>
-	Point Open(Size size){
+	Point FindOpenPosition(Size size){
 		var bounds = cards.Values.Select(c=>c.Bounds).ToArray();
 		var width = Math.Max(ClientSize.Width - EdgeMargin, EdgeMargin + size.Width);
 		var xs = bounds.Select(b=>b.Right+CardGap).Prepend(EdgeMargin).Distinct().Order().ToArray();
@@ -121,11 +121,11 @@ internal sealed class SnapCardPanel : Panel{
 	/// Positions are kept in content coordinates, so the scroll offset (zero or negative) is
 	/// removed here and added back in Place.
 	/// </summary>
-	Point Client()=>PointToClient(Control.MousePosition)-(Size)AutoScrollPosition;
+	Point MouseInContent()=>PointToClient(Control.MousePosition)-(Size)AutoScrollPosition;
 
 	void Place(CardEntry c,Point pt)=>c.Control.Location=pt+(Size)AutoScrollPosition;
 
-	void MouseDown(object? sender,MouseEventArgs e){
+	void OnHandleMouseDown(object? sender,MouseEventArgs e){
 		if(e.Button != MouseButtons.Left || activeDrag != null)
 			return;
 
@@ -133,17 +133,17 @@ internal sealed class SnapCardPanel : Panel{
 		if(card == null)
 			return;
 
-		activeDrag = new(card,Client());
+		activeDrag = new(card,MouseInContent());
 		card.Control.BringToFront();
 		card.Handle.Capture = true;
 	}
 
-	void MouseMove(object? sender,MouseEventArgs e){
+	void OnHandleMouseMove(object? sender,MouseEventArgs e){
 		var drag = activeDrag;
 		if(drag == null || !ReferenceEquals(drag.Card.Handle,sender))
 			return;
 
-		var offset = Client()-(Size)drag.Press;
+		var offset = MouseInContent()-(Size)drag.Press;
 		// Movement under half the system drag size counts as a click, so a press without real
 		// motion leaves the card in place.
 		if(!drag.Moved && Math.Abs(offset.X) < SystemInformation.DragSize.Width / 2 && Math.Abs(offset.Y) < SystemInformation.DragSize.Height / 2)
@@ -157,10 +157,10 @@ internal sealed class SnapCardPanel : Panel{
 		Place(drag.Card,drag.Target);
 	}
 
-	void MouseUp(object? sender,MouseEventArgs e){
+	void OnHandleMouseUp(object? sender,MouseEventArgs e){
 		if(e.Button == MouseButtons.Left && ReferenceEquals(activeDrag?.Card.Handle,sender)){
 			// Takes the release point as a last move so the drop uses the final mouse position.
-			MouseMove(sender,e);
+			OnHandleMouseMove(sender,e);
 			Drop(true);
 		}
 	}
@@ -169,7 +169,7 @@ internal sealed class SnapCardPanel : Panel{
 	/// Losing capture any other way, such as focus moving elsewhere, cancels the drag and restores
 	/// the card.
 	/// </summary>
-	void Capture(object? sender,EventArgs e){
+	void OnHandleCaptureChanged(object? sender,EventArgs e){
 		if(activeDrag is{} drag && ReferenceEquals(drag.Card.Handle,sender) && !drag.Card.Handle.Capture)
 			Drop(false);
 	}

@@ -135,12 +135,12 @@ internal sealed class VoiceTransmitter : IDisposable
         }
     }
 
-    public void QueueIncomingAudio(string channel, uint sequence, byte[] pcm)
+    public void QueueIncomingAudio(string channel, uint speaker, byte[] pcm)
     {
         // No lock is taken. Empty frames and frames arriving after disposal are dropped.
         if (pcm.Length > 0 && !isDisposed)
         {
-            mixBuffer.Add(channel, sequence, pcm);
+            mixBuffer.Add(channel, speaker, pcm);
         }
     }
 

@@ -14,12 +14,11 @@ public sealed class DispatchMapClient {
     }
 
     public static HttpClient CreateHttp() {
-        var client = new HttpClient(new HttpClientHandler {
+        return new HttpClient(new HttpClientHandler {
             AllowAutoRedirect = false
         }) {
             Timeout = Timeout.InfiniteTimeSpan
         };
-        return client;
     }
 
     public static bool IsValidKey(string? key) {

@@ -97,10 +97,10 @@ internal sealed partial class MainForm : global::System.Windows.Forms.Form
     private int voiceFailed;
     public MainForm()
     {
-        this.store = new(StorageHelper.HistoryFolder);
+        this.store = new(StorageHelper.DataFolder);
         this.httpClient = StorageHelper.CreateHttpClient();
         this.lifetime = new();
-        this.logoCache = new(global::System.IO.Path.Combine(StorageHelper.HistoryFolder, StringTable.GetText35()));
+        this.logoCache = new(global::System.IO.Path.Combine(StorageHelper.DataFolder, StringTable.GetText35()));
         this.voice = new();
         this.pttRouter = new();
         this.hotkeys = new();

@@ -22,7 +22,7 @@ internal static class Program
             return;
         }
 
-        System.IO.Directory.CreateDirectory(StorageHelper.HistoryFolder);
+        System.IO.Directory.CreateDirectory(StorageHelper.DataFolder);
         UpdateInstaller.CleanOldStagingDirectories();
         // The named mutex is the second guard against a parallel start; it is held by the using
         // until Main returns, so a later launch sees createdNew false.

@@ -7,12 +7,12 @@ namespace App;
 
 internal static class StorageHelper
 {
-    public static readonly string HistoryFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.GetText18());
+    public static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.GetText18());
     private static readonly object LogLock = new();
 
     public static string DefaultHistoryDirectory
     {
-        get => Path.Combine(HistoryFolder, StringTable.GetText8());
+        get => Path.Combine(DataFolder, StringTable.GetText8());
     }
 
     public static string GetOrCreateMachineId()
@@ -35,12 +35,11 @@ internal static class StorageHelper
         {
             AutomaticDecompression = System.Net.DecompressionMethods.All
         };
-        var client = new System.Net.Http.HttpClient(handler)
+        return new System.Net.Http.HttpClient(handler)
         {
             Timeout = TimeSpan.FromSeconds(15),
             DefaultRequestHeaders = { CacheControl = new() { NoCache = true, NoStore = true } }
         };
-        return client;
     }
 
     public static async System.Threading.Tasks.Task<byte[]> DownloadBytesAsync(System.Net.Http.HttpClient client, Uri address, int maxBytes, System.Threading.CancellationToken token)
@@ -52,10 +51,9 @@ internal static class StorageHelper
         using var response = await client.GetAsync(address, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, timeoutSource.Token);
         response.EnsureSuccessStatusCode();
         var contentLength = response.Content.Headers.ContentLength;
-        long limit = maxBytes;
         // A declared length over the cap fails before any body is read; without that header the
         // loop below enforces the cap.
-        if (contentLength > limit & contentLength is not null)
+        if (contentLength > maxBytes)
         {
             throw new System.IO.InvalidDataException(StringTable.GetText138());
         }
@@ -82,7 +80,7 @@ internal static class StorageHelper
     public static void SaveSecret(string secret)
     {
         var protectedBytes = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(secret), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-        var path = Path.Combine(HistoryFolder, StringTable.GetText12());
+        var path = Path.Combine(DataFolder, StringTable.GetText12());
         // Writing to a side file and then moving it over the target keeps a failed write from
         // leaving a partial secret behind.
         File.WriteAllBytes(path + StringTable.GetText13(), protectedBytes);
@@ -93,7 +91,7 @@ internal static class StorageHelper
     {
         try
         {
-            return System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(HistoryFolder, StringTable.GetText12())), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+            return System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(DataFolder, StringTable.GetText12())), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
         }
         catch (Exception e) when (e is System.IO.IOException or System.Security.Cryptography.CryptographicException)
         {
@@ -107,8 +105,8 @@ internal static class StorageHelper
         {
             try
             {
-                Directory.CreateDirectory(HistoryFolder);
-                var logPath = Path.Combine(HistoryFolder, StringTable.GetText14());
+                Directory.CreateDirectory(DataFolder);
+                var logPath = Path.Combine(DataFolder, StringTable.GetText14());
                 // Past 2 MiB (2 * 1048576 bytes) the log is renamed, replacing the previous
                 // rotated copy, so at most two files are kept.
                 if (File.Exists(logPath) && new FileInfo(logPath).Length > 2 * 1048576)

@@ -24,12 +24,12 @@ sealed class UpdateInstaller
     /// </summary>
     public void WriteCompletionMarker() { try { File.WriteAllText(Path.Combine(directory, StringTable.GetText110()), StringTable.GetText110()); } catch (IOException) { } }
     public static bool IsInstanceRunning() { if (!Mutex.TryOpenExisting(StringTable.GetText111(), out Mutex? mutex)) return false; mutex.Dispose(); return true; }
-    public static string CreateStagingDirectory() { var path = Path.Combine(StorageHelper.HistoryFolder, StringTable.GetText112(), Guid.NewGuid().ToString(StringTable.GetText11())); Directory.CreateDirectory(path); return path; }
+    public static string CreateStagingDirectory() { var path = Path.Combine(StorageHelper.DataFolder, StringTable.GetText112(), Guid.NewGuid().ToString(StringTable.GetText11())); Directory.CreateDirectory(path); return path; }
 
     public static void CleanOldStagingDirectories()
     {
         try {
-            string root = Path.Combine(StorageHelper.HistoryFolder, StringTable.GetText112());
+            string root = Path.Combine(StorageHelper.DataFolder, StringTable.GetText112());
             // Skips cleanup while an update holds the mutex, so a live workspace is never deleted.
             if (!Directory.Exists(root) || IsInstanceRunning()) return;
             // Only folders last written more than 7 days ago are removed; a folder that fails to

@@ -42,7 +42,7 @@ public class CardTests : IDisposable
             map.StartRefresh();
             await Until(() => authorize.Visible);
             // The token the map sends is the one its DPAPI store keeps.
-            Assert.Equal("Bearer " + new ProtectedTokenStore(StorageHelper.HistoryFolder).ReadToken(), bearer);
+            Assert.Equal("Bearer " + new ProtectedTokenStore(StorageHelper.DataFolder).ReadToken(), bearer);
             status = 200;
             refresh.PerformClick();
             await Until(() => list.Items.Count > 0);
@@ -145,7 +145,7 @@ public class CardTests : IDisposable
     public void WebCardsAndSideBarComeBackFromTheWorkspaceAndFollowThePrompt()
     {
         window.Answer = _ => (404, []);
-        new WorkspaceStore(StorageHelper.HistoryFolder).Save(new Workspace
+        new WorkspaceStore(StorageHelper.DataFolder).Save(new Workspace
         {
             ChannelSidebarCollapsed = true,
             WebCards = [new() { Url = "http://127.0.0.1:1/a", WorkspaceX = 50, WorkspaceY = 40, Width = 400, Height = 250 }, new() { Url = "ftp://127.0.0.1/" }],
@@ -168,7 +168,7 @@ public class CardTests : IDisposable
             Assert.Equal([restored], Descendants(host).OfType<WebPreviewControl>());
             return Task.CompletedTask;
         });
-        Workspace saved = new WorkspaceStore(StorageHelper.HistoryFolder).Load();
+        Workspace saved = new WorkspaceStore(StorageHelper.DataFolder).Load();
         Assert.False(saved.ChannelSidebarCollapsed);
         Assert.Equal(["http://127.0.0.1:1/c", "ftp://127.0.0.1/"], saved.WebCards.Select(card => card.Url));
         Assert.Equal((50, 40, 480, 300), (saved.WebCards[0].WorkspaceX, saved.WebCards[0].WorkspaceY, saved.WebCards[0].Width, saved.WebCards[0].Height));
@@ -178,7 +178,7 @@ public class CardTests : IDisposable
     public void MapCardMovesToItsWindowAndBackToItsPlaceAndKeepsItsFilter()
     {
         window.Answer = _ => (401, []);
-        new WorkspaceStore(StorageHelper.HistoryFolder).Save(new Workspace { MapFilter = "Fixed" });
+        new WorkspaceStore(StorageHelper.DataFolder).Save(new Workspace { MapFilter = "Fixed" });
         Run(async form =>
         {
             SnapCardPanel host = Descendants(form).OfType<SnapCardPanel>().Single();
@@ -200,6 +200,6 @@ public class CardTests : IDisposable
             ButtonOf(map, StringTable.LoadString93()).PerformClick();
             Assert.Empty(Descendants(host).OfType<DispatchMapControl>());
         });
-        Assert.Equal("Trackers", new WorkspaceStore(StorageHelper.HistoryFolder).Load().MapFilter);
+        Assert.Equal("Trackers", new WorkspaceStore(StorageHelper.DataFolder).Load().MapFilter);
     }
 }

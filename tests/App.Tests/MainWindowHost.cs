@@ -50,8 +50,8 @@ internal sealed class MainWindowHost : IDisposable
     {
         current = this;
         Environment.SetEnvironmentVariable("ROIP_AUDIO_OUT", SpeakerFile);
-        if (Directory.Exists(StorageHelper.HistoryFolder)) Directory.Delete(StorageHelper.HistoryFolder, true);
-        Directory.CreateDirectory(StorageHelper.HistoryFolder);
+        if (Directory.Exists(StorageHelper.DataFolder)) Directory.Delete(StorageHelper.DataFolder, true);
+        Directory.CreateDirectory(StorageHelper.DataFolder);
     }
 
     public string SpeakerFile { get; } = Temp() + ".wav";

@@ -66,7 +66,7 @@ public class MainWindowTests(VoiceServer voice) : IClassFixture<VoiceServer>, ID
             ChannelPanel publicTest = cards.Single(card => Field<Label>(card, "title").Text == "Public test");
             ButtonOf(publicTest, App.Text.StringTable.GetText30()).PerformClick();
             await Until(() => publicTest.IsDisposed);
-            Assert.Equal(["Dispatch"], new WorkspaceStore(StorageHelper.HistoryFolder).Load().Channels.Select(channel => channel.Name));
+            Assert.Equal(["Dispatch"], new WorkspaceStore(StorageHelper.DataFolder).Load().Channels.Select(channel => channel.Name));
         });
     }
 
@@ -238,7 +238,7 @@ public class MainWindowTests(VoiceServer voice) : IClassFixture<VoiceServer>, ID
             });
             ButtonOf(form, StringTable.LoadString47()).PerformClick();
             await edit;
-            Workspace saved = new WorkspaceStore(StorageHelper.HistoryFolder).Load();
+            Workspace saved = new WorkspaceStore(StorageHelper.DataFolder).Load();
             Assert.Equal(((int)Keys.F8, false, false, history, 7), (saved.PttKey, saved.PttBeep, saved.RespectBusy, saved.HistoryDirectory, saved.HistoryDays));
             Assert.Equal((int)Keys.F8, Field<int>(Field<PttHotkeyMonitor>(form, "pttKey"), "hotkey"));
             Assert.StartsWith(history, Assert.Single(archive.List(null, 10)).FilePath);

@@ -8,9 +8,9 @@ namespace App.Security {
     internal sealed class DispatchMapControl : System.Windows.Forms.UserControl {
         private enum DeviceFilter { All, Fixed, Trackers }
 
-        private readonly string serverUrl;
+        private readonly string machineId;
         private readonly System.Net.Http.HttpClient httpClient = Roip.Dispatch.DispatchMapClient.CreateHttp();
-        private readonly ProtectedTokenStore tokenStore = new ProtectedTokenStore(global::App.StorageHelper.HistoryFolder);
+        private readonly ProtectedTokenStore tokenStore = new ProtectedTokenStore(global::App.StorageHelper.DataFolder);
         private readonly TileMapControl mapControl = new TileMapControl() {
             Dock = System.Windows.Forms.DockStyle.Fill
         };
@@ -55,20 +55,20 @@ namespace App.Security {
         private bool authorizationPending;
         private bool showingStale;
         private readonly System.Windows.Forms.Control dragHandle;
-        private System.Action headerActionRequested;
+        private System.Action closeRequested;
 
         /// <summary>
         /// Handler lists are updated with a compare-and-swap loop. A concurrent add or remove makes
-        /// the loop retry instead of losing a handler. This overload feeds the header button
+        /// the loop retry instead of losing a handler. This overload feeds the header's close button
         /// action.
         /// </summary>
         public void AddCloseRequested(System.Action handler) {
             System.Action init;
             System.Action comp;
             do {
-                init = headerActionRequested;
+                init = closeRequested;
                 System.Action comb = (System.Action)System.Delegate.Combine(init, handler);
-                comp = System.Threading.Interlocked.CompareExchange(ref headerActionRequested, comb, init);
+                comp = System.Threading.Interlocked.CompareExchange(ref closeRequested, comb, init);
             } while ((object)init != comp);
         }
 
@@ -76,31 +76,31 @@ namespace App.Security {
             System.Action init;
             System.Action comp;
             do {
-                init = headerActionRequested;
+                init = closeRequested;
                 System.Action rem = (System.Action)System.Delegate.Remove(init, handler);
-                comp = System.Threading.Interlocked.CompareExchange(ref headerActionRequested, rem, init);
+                comp = System.Threading.Interlocked.CompareExchange(ref closeRequested, rem, init);
             } while ((object)init != comp);
         }
 
-        private System.Action secondaryActionRequested;
+        private System.Action collapseRequested;
 
-        public void AddSecondaryActionRequested(System.Action handler) {
+        public void AddCollapseRequested(System.Action handler) {
             System.Action init;
             System.Action comp;
             do {
-                init = secondaryActionRequested;
+                init = collapseRequested;
                 System.Action comb = (System.Action)System.Delegate.Combine(init, handler);
-                comp = System.Threading.Interlocked.CompareExchange(ref secondaryActionRequested, comb, init);
+                comp = System.Threading.Interlocked.CompareExchange(ref collapseRequested, comb, init);
             } while ((object)init != comp);
         }
 
-        public void RemoveSecondaryActionRequested(System.Action handler) {
+        public void RemoveCollapseRequested(System.Action handler) {
             System.Action init;
             System.Action comp;
             do {
-                init = secondaryActionRequested;
+                init = collapseRequested;
                 System.Action rem = (System.Action)System.Delegate.Remove(init, handler);
-                comp = System.Threading.Interlocked.CompareExchange(ref secondaryActionRequested, rem, init);
+                comp = System.Threading.Interlocked.CompareExchange(ref collapseRequested, rem, init);
             } while ((object)init != comp);
         }
 
@@ -174,8 +174,8 @@ namespace App.Security {
             } while ((object)init != comp);
         }
 
-        public DispatchMapControl(string serverUrl, string filterName) {
-            this.serverUrl = serverUrl;
+        public DispatchMapControl(string machineId, string filterName) {
+            this.machineId = machineId;
             this.AccessibleName = Localization.StringTable.LoadString92();
             this.BackColor = System.Drawing.Color.White;
             this.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
@@ -193,7 +193,7 @@ namespace App.Security {
                 (System.Windows.Forms.SizeType.Absolute, 31f));
             header.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle
                 (System.Windows.Forms.SizeType.Percent, 100f));
-            var headerButton = new System.Windows.Forms.Button() {
+            var closeButton = new System.Windows.Forms.Button() {
                 Text = Localization.StringTable.LoadString93(), AccessibleName = Localization.StringTable.LoadString94(),
                 Dock = System.Windows.Forms.DockStyle.Fill,
                 Margin = new System.Windows.Forms.Padding(1)
@@ -205,12 +205,12 @@ namespace App.Security {
                 Margin = System.Windows.Forms.Padding.Empty,
             };
             dragHandle = titleLabel;
-            header.Controls.Add(headerButton, 0, 0);
+            header.Controls.Add(closeButton, 0, 0);
             header.Controls.Add(collapseButton, 1, 0);
             header.Controls.Add(titleLabel, 2, 0);
-            headerButton.Click += OnHeaderButtonClick;
+            closeButton.Click += OnCloseButtonClick;
             collapseButton.Click += OnCollapseButtonClick;
-            this.toolTip.SetToolTip(headerButton, headerButton.AccessibleName);
+            this.toolTip.SetToolTip(closeButton, closeButton.AccessibleName);
             this.toolTip.SetToolTip(titleLabel, Localization.StringTable.LoadString96());
             this.toolTip.SetToolTip(authorizeButton, Localization.StringTable.LoadString97());
             this.filterComboBox.Items.AddRange(new object[] {
@@ -369,7 +369,7 @@ namespace App.Security {
                 return;
             }
             if (this.OpenInBrowser(Roip.Dispatch.DispatchMapClient.CreateAuthorizationUri
-                (this.serverUrl, this.token))) {
+                (this.machineId, this.token))) {
                 this.authorizationPending = true;
                 this.statusLabel.Text = Localization.StringTable.LoadString109();
             }
@@ -652,9 +652,9 @@ namespace App.Security {
             base.Dispose(disposing);
         }
 
-        private void OnHeaderButtonClick(object sender, EventArgs e) => this.headerActionRequested?.Invoke();
+        private void OnCloseButtonClick(object sender, EventArgs e) => this.closeRequested?.Invoke();
 
-        private void OnCollapseButtonClick(object sender, EventArgs e) => this.secondaryActionRequested?.Invoke();
+        private void OnCollapseButtonClick(object sender, EventArgs e) => this.collapseRequested?.Invoke();
 
         /// <summary>
         /// A new filter allows one fresh automatic fit for the devices that remain. Listeners are

@@ -8,7 +8,7 @@ namespace App.Security;
 
 internal sealed partial class MainForm : Form
 {
-    private readonly string provisioningUrl;
+    private readonly string machineId;
     private readonly WorkspaceStore workspaceStore;
     private readonly Workspace workspace;
     private readonly HttpClient http;
@@ -102,24 +102,24 @@ internal sealed partial class MainForm : Form
     /// </summary>
     public MainForm()
     {
-        workspaceStore = new(StorageHelper.HistoryFolder);
+        workspaceStore = new(StorageHelper.DataFolder);
         http = StorageHelper.CreateHttpClient();
-        logoCache = new(Path.Combine(StorageHelper.HistoryFolder, StringTable.LoadString36()));
+        logoCache = new(Path.Combine(StorageHelper.DataFolder, StringTable.LoadString36()));
         audio = new();
         pttKey = new();
-        provisioningUrl = StorageHelper.GetOrCreateMachineId();
+        machineId = StorageHelper.GetOrCreateMachineId();
         workspace = workspaceStore.Load();
         try
         {
             string historyPath = string.IsNullOrWhiteSpace(workspace.HistoryDirectory)
                 ? StorageHelper.DefaultHistoryDirectory
                 : workspace.HistoryDirectory!;
-            // Retention size is stored in gigabytes; the long casts make the multiplication
+            // Retention size is stored in gigabytes; the long factors make the multiplication
             // 64-bit, so 5 GB gives 5 × 1024³ = 5,368,709,120 bytes without int overflow.
             archive = new RecordingArchive(
                 RecordingArchive.PrepareDirectory(historyPath),
                 workspace.HistoryDays,
-                (long)workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
+                workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -128,7 +128,7 @@ internal sealed partial class MainForm : Form
             archive = new RecordingArchive(
                 StorageHelper.DefaultHistoryDirectory,
                 workspace.HistoryDays,
-                (long)workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
+                workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
             historyFailure = StringTable.LoadString41();
             StorageHelper.AppendLog(historyFailure + StringTable.LoadString17() + exception.Message);
         }
@@ -145,7 +145,7 @@ internal sealed partial class MainForm : Form
         audio.AudioFrameCaptured += Audio_Captured;
         archive.Error += Archive_Error;
         pttKey.SetHotkey(workspace.PttKey, workspace.PttModifiers);
-        pttKey.PttPressed += PttKey_KeyDown;
+        pttKey.PttPressed += StartTransmit;
         pttKey.PttReleased += EndTransmit;
         // The hotkey stays suspended until Form_Shown has restored channels and audio, so a key
         // press during startup cannot start a transmit.
@@ -248,7 +248,7 @@ internal sealed partial class MainForm : Form
         Label titleLabel = new()
         {
             Dock = DockStyle.Fill,
-            Text = StringTable.LoadString72() + provisioningUrl,
+            Text = StringTable.LoadString72() + machineId,
             TextAlign = ContentAlignment.MiddleLeft,
             Padding = new Padding(14, 0, 0, 0),
             ForeColor = Color.FromArgb(16, 101, 87),
@@ -329,11 +329,10 @@ internal sealed partial class MainForm : Form
         }
         try
         {
-            string? address = StorageHelper.LoadSecret();
-            if (address is not null)
+            string? stored = StorageHelper.LoadSecret();
+            if (stored is not null)
             {
-                Provisioning saved = Provisioning.Parse(address, provisioningUrl);
-                await ApplyProvisioningAsync(saved);
+                await ApplyProvisioningAsync(Provisioning.Parse(stored, machineId));
             }
         }
         catch (Exception exception)
@@ -551,7 +550,7 @@ internal sealed partial class MainForm : Form
         ChannelState card = new(channel, tile, server);
         if (server is not null)
         {
-            card.Session = new ChannelSession(server, (SessionOptions?)null,
+            card.Session = new ChannelSession(server, null,
                 (resolved, cancellation) => ResolveServerAsync(card, resolved, cancellation));
         }
         cards[channel.Key] = card;
@@ -762,7 +761,7 @@ internal sealed partial class MainForm : Form
             pttKey.SetHotkey(workspace.PttKey, workspace.PttModifiers);
             audio.Reconfigure(workspace.InputDevice, workspace.OutputDevice);
             // Retention limits are converted from gigabytes to bytes as in the constructor.
-            archive.SetRetention(workspace.HistoryDays, (long)workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
+            archive.SetRetention(workspace.HistoryDays, workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
         }
         catch (Exception exception)
         {
@@ -883,16 +882,16 @@ internal sealed partial class MainForm : Form
         // Each request gets an increasing revision, so a response that completes later but started
         // earlier can be recognised as stale.
         long request = Interlocked.Increment(ref provisioningRequestCount);
-        Uri uri = ProvisioningContract.BuildUri(provisioningUrl, StringTable.LoadString236());
+        Uri uri = ProvisioningContract.BuildUri(machineId, StringTable.LoadString236());
         // The response is limited to 2 MiB (2,097,152 bytes).
         byte[] bytes = await StorageHelper.DownloadBytesAsync(http, uri, 2097152, lifetime.Token).ConfigureAwait(false);
         string reply = Encoding.UTF8.GetString(bytes);
-        Provisioning invitation = Provisioning.Parse(reply, provisioningUrl) with
+        Provisioning provisioning = Provisioning.Parse(reply, machineId) with
         {
             Revision = request,
         };
-        provisioningReplies.Add(invitation, reply);
-        return invitation;
+        provisioningReplies.Add(provisioning, reply);
+        return provisioning;
     }
 
     /// <summary>
@@ -922,12 +921,11 @@ internal sealed partial class MainForm : Form
         bool publicTestBlocked = !linked && provisioning.Linked && server.Access.IsPublicTest;
         if (!exiting && IsHandleCreated)
         {
-            Provisioning received = provisioning;
             try
             {
                 // BeginInvoke can throw once the handle is being destroyed during shutdown; that
                 // update is dropped.
-                BeginInvoke(() => SyncProvisioning(received));
+                BeginInvoke(() => SyncProvisioning(provisioning));
             }
             catch (InvalidOperationException)
             {
@@ -966,16 +964,16 @@ internal sealed partial class MainForm : Form
     /// Responses with a revision no newer than the applied one are ignored. A revision of 0 is
     /// always applied, as with the document read from disk at startup.
     /// </summary>
-    private async Task ApplyProvisioningAsync(Provisioning invitation)
+    private async Task ApplyProvisioningAsync(Provisioning provisioning)
     {
-        if (invitation.Revision > 0 && invitation.Revision <= provisioningRevision) return;
-        currentProvisioning = invitation;
-        Interlocked.Exchange(ref provisioningRevision, invitation.Revision);
+        if (provisioning.Revision > 0 && provisioning.Revision <= provisioningRevision) return;
+        currentProvisioning = provisioning;
+        Interlocked.Exchange(ref provisioningRevision, provisioning.Revision);
         bool wasLinked = linked;
-        linked = invitation.Linked;
-        nextConfigurationCheckUtc = DateTime.UtcNow.Add(invitation.PollInterval);
+        linked = provisioning.Linked;
+        nextConfigurationCheckUtc = DateTime.UtcNow.Add(provisioning.PollInterval);
         servers.Clear();
-        servers.AddRange(invitation.Servers);
+        servers.AddRange(provisioning.Servers);
         RefreshServerList();
         // Iterates a copy because channels may be removed during the loop.
         foreach (OpenChannel channel in workspace.Channels.ToArray())
@@ -1172,10 +1170,10 @@ internal sealed partial class MainForm : Form
             host.ScrollControlIntoView(mapPanel);
             return;
         }
-        DispatchMapControl map = new(provisioningUrl, workspace.MapFilter);
+        DispatchMapControl map = new(machineId, workspace.MapFilter);
         mapPanel = map;
         map.AddCloseRequested(CloseMap);
-        map.AddSecondaryActionRequested(ToggleMapWindow);
+        map.AddCollapseRequested(ToggleMapWindow);
         map.AddFilterChanged(() =>
         {
             workspace.MapFilter = map.SelectedFilter;
@@ -1317,7 +1315,7 @@ internal sealed partial class MainForm : Form
         view.Size = new Size(
             Math.Clamp(card.Width, view.MinimumSize.Width, 3840),
             Math.Clamp(card.Height, view.MinimumSize.Height, 2160));
-        view.AddForwardRequested(() =>
+        view.AddEditRequested(() =>
         {
             if (exiting) return;
             Uri? edited = PromptForUrl(StringTable.LoadString230(), card.Url);
@@ -1326,7 +1324,7 @@ internal sealed partial class MainForm : Form
             view.SetSource(edited);
             SaveWorkspace();
         });
-        view.AddBackRequested(() =>
+        view.AddCloseRequested(() =>
         {
             workspace.WebCards.Remove(card);
             webCards.Remove(card);

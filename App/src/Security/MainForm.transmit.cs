@@ -35,9 +35,9 @@ internal sealed partial class MainForm
 
     /// <summary>
     /// Sessions and transmit keys are snapshotted before capture starts. The router request runs
-    /// inside StartTransmit, and a false result means no channel accepted.
+    /// inside BeginTransmit, and a false result means no channel accepted.
     /// </summary>
-    private void PttKey_KeyDown(string? reason)
+    private void StartTransmit(string? channelKey)
     {
         audio.TriggerBeep(workspace.PttBeep);
         try
@@ -48,13 +48,13 @@ internal sealed partial class MainForm
                 .Select(card => card.Channel.Key).ToArray();
             audio.BeginTransmit(() =>
             {
-                router.BeginRequest(sessions, channelKeys, reason, workspace.RespectBusy);
+                router.BeginRequest(sessions, channelKeys, channelKey, workspace.RespectBusy);
                 return router.ActiveKeys.Count > 0;
             });
             int active = router.ActiveKeys.Count;
             footerStatus = active > 0
                 ? StringTable.LoadString50() + active + StringTable.LoadString51()
-                : reason is null ? StringTable.LoadString49() : StringTable.LoadString48();
+                : channelKey is null ? StringTable.LoadString49() : StringTable.LoadString48();
         }
         catch (Exception exception)
         {

@@ -25,7 +25,7 @@ internal sealed class TileMapControl : Control
     private Point? dragStart;
     private WorldPoint dragOrigin;
     private CancellationTokenSource? refreshCancellation;
-    private readonly TileCache tileCache = new(Path.Combine(StorageHelper.HistoryFolder, StringTable.LoadString132()));
+    private readonly TileCache tileCache = new(Path.Combine(StorageHelper.DataFolder, StringTable.LoadString132()));
     private readonly Dictionary<TileKey, Bitmap> tiles = [];
     private readonly System.Windows.Forms.Timer refreshTimer = new() { Interval = 160 };
     private IReadOnlyList<DispatchMapDevice> devices = [];

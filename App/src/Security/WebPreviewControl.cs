@@ -9,8 +9,8 @@ internal sealed class WebPreviewControl : UserControl
     private readonly WebBrowser browser = new() { Dock = DockStyle.Fill, ScriptErrorsSuppressed = true };
     private readonly Label title = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
     private Uri source;
-    private Action? forwardRequested;
-    private Action? backRequested;
+    private Action? editRequested;
+    private Action? closeRequested;
     private Action<Size>? resizeRequested;
 
     public WebPreviewControl(Uri source)
@@ -23,8 +23,8 @@ internal sealed class WebPreviewControl : UserControl
         Size = new Size(660, 400);
         Button editButton = new() { Text = "\u2026", Dock = DockStyle.Right, Width = 31 };
         Button closeButton = new() { Text = "\u00D7", Dock = DockStyle.Right, Width = 31 };
-        editButton.Click += (_, _) => forwardRequested?.Invoke();
-        closeButton.Click += (_, _) => backRequested?.Invoke();
+        editButton.Click += (_, _) => editRequested?.Invoke();
+        closeButton.Click += (_, _) => closeRequested?.Invoke();
         Panel header = new() { Dock = DockStyle.Top, Height = 30, BackColor = Color.FromArgb(228, 237, 241) };
         header.Controls.AddRange([title, editButton, closeButton]);
         Control grip = new() { Dock = DockStyle.Right, Width = 18, Cursor = Cursors.SizeNWSE };
@@ -57,9 +57,9 @@ internal sealed class WebPreviewControl : UserControl
     /// <summary>The header's title, by which the card is dragged.</summary>
     public Control DragHandle => title;
 
-    public void AddForwardRequested(Action handler) => forwardRequested += handler;
+    public void AddEditRequested(Action handler) => editRequested += handler;
 
-    public void AddBackRequested(Action handler) => backRequested += handler;
+    public void AddCloseRequested(Action handler) => closeRequested += handler;
 
     public void AddResizeRequested(Action<Size> handler) => resizeRequested += handler;
 

@@ -99,7 +99,7 @@ public sealed record ClientProvisioning(
         // empty in the next check.
         if (json.Length > 0 && json[0] == '\uFEFF') json = json[1..];
         if (string.IsNullOrWhiteSpace(json)) throw new InvalidDataException("empty provisioning response");
-        using var document = TryParse(json);
+        using var document = ParseJson(json);
         var root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Object ||
             !root.TryGetProperty("channels", out var channelsElement) ||
@@ -227,7 +227,7 @@ public sealed record ClientProvisioning(
 
         return new ClientProvisioning(channels, isLinked, logo);
 
-        static JsonDocument TryParse(string value)
+        static JsonDocument ParseJson(string value)
         {
             // Wrapping the error lets callers catch InvalidDataException for every kind of bad
             // response.
@@ -298,8 +298,8 @@ public sealed class PasswordRecoveryBudget
         if (_unit <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(unit));
         // The default clock measures from construction. Only differences between readings are
         // used, so the starting point does not matter.
-        var startedMs = System.Diagnostics.Stopwatch.GetTimestamp();
-        _clock = clock ?? (() => System.Diagnostics.Stopwatch.GetElapsedTime(startedMs));
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
+        _clock = clock ?? (() => System.Diagnostics.Stopwatch.GetElapsedTime(started));
     }
 
     public TimeSpan? Remaining =>

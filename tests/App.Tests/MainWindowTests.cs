@@ -113,7 +113,7 @@ public class MainWindowTests(VoiceServer voice) : IClassFixture<VoiceServer>, ID
             ButtonOf(form, StringTable.LoadString43()).PerformClick();
             card.RecordCheck.Checked = true;
             long mark = host.SpeakerLength;
-            PttHotkeyMonitor ptt = Field<PttHotkeyMonitor>(form, "pttKey");
+            PttHotkeyMonitor ptt = Field<PttHotkeyMonitor>(form, "hotkeys");
             ptt.SetHeld(true);
             await Until(() => heard.Count >= 10 && host.LoudestSince(mark) > 5000);
             ptt.SetHeld(false);
@@ -240,7 +240,7 @@ public class MainWindowTests(VoiceServer voice) : IClassFixture<VoiceServer>, ID
             await edit;
             Workspace saved = new WorkspaceStore(StorageHelper.DataFolder).Load();
             Assert.Equal(((int)Keys.F8, false, false, history, 7), (saved.PttKey, saved.PttBeep, saved.RespectBusy, saved.HistoryDirectory, saved.HistoryDays));
-            Assert.Equal((int)Keys.F8, Field<int>(Field<PttHotkeyMonitor>(form, "pttKey"), "hotkey"));
+            Assert.Equal((int)Keys.F8, Field<int>(Field<PttHotkeyMonitor>(form, "hotkeys"), "hotkey"));
             Assert.StartsWith(history, Assert.Single(archive.List(null, 10)).FilePath);
         });
     }

@@ -17,7 +17,7 @@ internal sealed partial class MainForm : Form
     private readonly RecordingArchive archive;
     private readonly VoiceTransmitter audio;
     private readonly PttRouter router = new();
-    private readonly PttHotkeyMonitor pttKey;
+    private readonly PttHotkeyMonitor hotkeys;
     private readonly ConcurrentDictionary<string, ChannelState> cards = new();
     private readonly List<ServerDefinition> servers = [];
     private readonly SnapCardPanel host = new() { Dock = DockStyle.Fill };
@@ -61,7 +61,7 @@ internal sealed partial class MainForm : Form
     private readonly System.Windows.Forms.Timer ticker = new() { Interval = 150 };
     private readonly SemaphoreSlim configurationLock = new(1, 1);
     private readonly HttpClient updateHttp = UpdateClient.CreateHttp();
-    private readonly Button versionButton = Action(StringTable.LoadString40());
+    private readonly Button versionButton = ActionButton(StringTable.LoadString40());
     private readonly Version? currentVersion = typeof(Program).Assembly.GetName().Version;
     private DateTime nextAutomaticUpdateCheck = DateTime.UtcNow.AddSeconds(30);
     private UpdateRelease? availableUpdate;
@@ -106,7 +106,7 @@ internal sealed partial class MainForm : Form
         http = StorageHelper.CreateHttpClient();
         logoCache = new(Path.Combine(StorageHelper.DataFolder, StringTable.LoadString36()));
         audio = new();
-        pttKey = new();
+        hotkeys = new();
         machineId = StorageHelper.GetOrCreateMachineId();
         workspace = workspaceStore.Load();
         try
@@ -144,12 +144,12 @@ internal sealed partial class MainForm : Form
         audio.ErrorReported += Audio_Error;
         audio.AudioFrameCaptured += Audio_Captured;
         archive.Error += Archive_Error;
-        pttKey.SetHotkey(workspace.PttKey, workspace.PttModifiers);
-        pttKey.PttPressed += StartTransmit;
-        pttKey.PttReleased += EndTransmit;
+        hotkeys.SetHotkey(workspace.PttKey, workspace.PttModifiers);
+        hotkeys.PttPressed += StartTransmit;
+        hotkeys.PttReleased += EndTransmit;
         // The hotkey stays suspended until Form_Shown has restored channels and audio, so a key
         // press during startup cannot start a transmit.
-        pttKey.SetSuspended(true);
+        hotkeys.SetSuspended(true);
         Shown += Form_Shown;
         ticker.Tick += Ticker_Tick;
         FormClosing += Form_Closing;
@@ -170,12 +170,12 @@ internal sealed partial class MainForm : Form
             WrapContents = true,
             BackColor = Color.White,
         };
-        Button selectAllButton = Action(StringTable.LoadString43());
-        Button clearAllButton = Action(StringTable.LoadString44());
-        Button historyButton = Action(StringTable.LoadString30());
-        Button mapButton = Action(StringTable.LoadString45());
-        Button cardButton = Action(StringTable.LoadString46());
-        Button settingsButton = Action(StringTable.LoadString47());
+        Button selectAllButton = ActionButton(StringTable.LoadString43());
+        Button clearAllButton = ActionButton(StringTable.LoadString44());
+        Button historyButton = ActionButton(StringTable.LoadString30());
+        Button mapButton = ActionButton(StringTable.LoadString45());
+        Button cardButton = ActionButton(StringTable.LoadString46());
+        Button settingsButton = ActionButton(StringTable.LoadString47());
         selectAllButton.Click += (_, _) => SetAllTransmit(true);
         clearAllButton.Click += (_, _) => SetAllTransmit(false);
         historyButton.Click += (_, _) => OpenHistory(null, StringTable.LoadString82());
@@ -212,7 +212,7 @@ internal sealed partial class MainForm : Form
         Controls.Add(sidebar);
     }
 
-    private static Button Action(string text)
+    private static Button ActionButton(string text)
     {
         return new Button
         {
@@ -358,7 +358,7 @@ internal sealed partial class MainForm : Form
             footerStatus = StringTable.LoadString223() + exception.Message;
             StorageHelper.AppendLog(footerStatus);
         }
-        pttKey.SetSuspended(false);
+        hotkeys.SetSuspended(false);
         ticker.Start();
         await RefreshConfigurationAsync();
     }
@@ -379,7 +379,7 @@ internal sealed partial class MainForm : Form
         // transmit stop happen here on the UI thread.
         if (Interlocked.Exchange(ref audioRestartPending, 0) != 0)
         {
-            pttKey.DisarmAll();
+            hotkeys.DisarmAll();
             EndTransmit();
         }
         if (DateTime.UtcNow > nextAudioDevicePoll)
@@ -399,7 +399,7 @@ internal sealed partial class MainForm : Form
 
     private void Form_Deactivate(object? sender, EventArgs e)
     {
-        pttKey.ResetState();
+        hotkeys.ResetState();
     }
 
     /// <summary>
@@ -461,7 +461,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         updateInstallPending = true;
-        pttKey.SetSuspended(true);
+        hotkeys.SetSuspended(true);
         EndTransmit();
         try
         {
@@ -492,7 +492,7 @@ internal sealed partial class MainForm : Form
         finally
         {
             updateInstallPending = false;
-            if (!exiting) pttKey.SetSuspended(false);
+            if (!exiting) hotkeys.SetSuspended(false);
         }
     }
 
@@ -594,7 +594,7 @@ internal sealed partial class MainForm : Form
             await RemoveChannelAsync(channel.Key);
         };
         tile.SettingsRequested += () => OpenHistory(channel.Key, channel.Name);
-        tile.HeldChanged += pressed => pttKey.SetActiveChannel(channel.Key, pressed);
+        tile.HeldChanged += pressed => hotkeys.SetActiveChannel(channel.Key, pressed);
         if (card.Session is not null)
         {
             ChannelSession currentSession = card.Session;
@@ -651,7 +651,7 @@ internal sealed partial class MainForm : Form
 
     private void ResetTransmit()
     {
-        pttKey.DisarmAll();
+        hotkeys.DisarmAll();
         EndTransmit();
     }
 
@@ -730,19 +730,19 @@ internal sealed partial class MainForm : Form
             // Mouse capture keeps the press active if the pointer leaves the button; losing
             // capture releases it.
             pttButton.Capture = true;
-            pttKey.SetHeld(true);
+            hotkeys.SetHeld(true);
         }
     }
 
     private void PttButton_MouseUp(object? sender, MouseEventArgs e)
     {
-        pttKey.SetHeld(false);
+        hotkeys.SetHeld(false);
         pttButton.Capture = false;
     }
 
     private void PttButton_MouseCaptureChanged(object? sender, EventArgs e)
     {
-        if (!pttButton.Capture) pttKey.SetHeld(false);
+        if (!pttButton.Capture) hotkeys.SetHeld(false);
     }
 
     /// <summary>
@@ -751,14 +751,14 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private void OpenSettings()
     {
-        pttKey.SetSuspended(true);
+        hotkeys.SetSuspended(true);
         EndTransmit();
         try
         {
             using SettingsForm form = new(workspace, SetHistoryDirectoryAsync);
             if (form.ShowDialog(this) != DialogResult.OK) return;
             SaveWorkspace();
-            pttKey.SetHotkey(workspace.PttKey, workspace.PttModifiers);
+            hotkeys.SetHotkey(workspace.PttKey, workspace.PttModifiers);
             audio.Reconfigure(workspace.InputDevice, workspace.OutputDevice);
             // Retention limits are converted from gigabytes to bytes as in the constructor.
             archive.SetRetention(workspace.HistoryDays, workspace.HistoryGigabytes * 1024L * 1024L * 1024L);
@@ -769,13 +769,13 @@ internal sealed partial class MainForm : Form
         }
         finally
         {
-            pttKey.SetSuspended(false);
+            hotkeys.SetSuspended(false);
         }
     }
 
     private void OpenHistory(string? key, string name)
     {
-        pttKey.SetSuspended(true);
+        hotkeys.SetSuspended(true);
         EndTransmit();
         try
         {
@@ -784,7 +784,7 @@ internal sealed partial class MainForm : Form
         }
         finally
         {
-            pttKey.SetSuspended(false);
+            hotkeys.SetSuspended(false);
         }
     }
 
@@ -1116,9 +1116,9 @@ internal sealed partial class MainForm : Form
         exiting = true;
         Enabled = false;
         ticker.Stop();
-        pttKey.SetSuspended(true);
+        hotkeys.SetSuspended(true);
         EndTransmit();
-        pttKey.Dispose();
+        hotkeys.Dispose();
         CloseMap();
         ClearWebCards();
         lifetime.Cancel();
@@ -1432,7 +1432,7 @@ internal sealed partial class MainForm : Form
         UpdateOkEnabled();
         // Typing a URL must not trigger the PTT hotkey; the hotkey stays suspended if the form is
         // closing.
-        pttKey.SetSuspended(true);
+        hotkeys.SetSuspended(true);
         EndTransmit();
         try
         {
@@ -1440,7 +1440,7 @@ internal sealed partial class MainForm : Form
         }
         finally
         {
-            if (!exiting) pttKey.SetSuspended(false);
+            if (!exiting) hotkeys.SetSuspended(false);
         }
     }
 }
